@@ -1,0 +1,89 @@
+using System.Buffers.Binary;
+
+namespace Mirage.Core.Eos;
+
+/// <summary>
+/// The framing both gateway legs use — a big-endian uint16 length, one type
+/// byte, and a body — so the channel control protocol and the service reporting
+/// protocol speak it identically. Nothing here touches a socket except
+/// <see cref="ReadAsync"/>; the rest works over spans, which is what lets the
+/// parsers be exercised without a network.
+/// </summary>
+public static class EacFrame
+{
+    /// <summary>The gateway's own ceiling. A body is a key handoff or a short report, never a file.</summary>
+    public const int MaxPayload = 2048;
+
+    /// <summary>Bytes for the length prefix itself.</summary>
+    public const int HeaderLength = 2;
+
+    /// <summary>Frame and serialise one message: length, type byte, body.</summary>
+    public static byte[] Build(byte type, ReadOnlySpan<byte> payload)
+    {
+        // This cap keeps the ushort length from wrapping and matches what TryRead accepts.
+        if (payload.Length > MaxPayload)
+            throw new ArgumentException($"A frame payload is at most {MaxPayload} bytes.", nameof(payload));
+        var frame = new byte[HeaderLength + 1 + payload.Length];
+        // The length counts the type byte plus the payload, not the prefix itself. A 10-byte
+        // payload writes 11 and makes a 13-byte frame.
+        BinaryPrimitives.WriteUInt16BigEndian(frame, (ushort)(1 + payload.Length));
+        frame[2] = type;
+        payload.CopyTo(frame.AsSpan(3));
+        return frame;
+    }
+
+    public enum ReadStatus
+    {
+        /// <summary>The buffer does not hold a whole frame yet — read more and try again.</summary>
+        NeedMore,
+        Complete,
+        /// <summary>The length field is impossible. The sender is not speaking the protocol; close.</summary>
+        Malformed,
+    }
+
+    /// <summary>
+    /// Peel one frame off the front of a buffer. <paramref name="payload"/> is a
+    /// view into <paramref name="buffer"/>, valid only while it is.
+    /// </summary>
+    public static ReadStatus TryRead(ReadOnlySpan<byte> buffer, out byte type, out ReadOnlySpan<byte> payload, out int consumed)
+    {
+        type = 0;
+        payload = default;
+        consumed = 0;
+        if (buffer.Length < HeaderLength)
+            return ReadStatus.NeedMore;
+        // The length is judged before waiting for the body, so a bad prefix fails after two bytes
+        // instead of stalling.
+        ushort length = BinaryPrimitives.ReadUInt16BigEndian(buffer);
+        // A frame always carries at least its type byte, and never more than a
+        // payload plus that one byte.
+        if (length < 1 || length > MaxPayload + 1)
+            return ReadStatus.Malformed;
+        if (buffer.Length < HeaderLength + length)
+            return ReadStatus.NeedMore;
+        type = buffer[HeaderLength];
+        payload = buffer.Slice(HeaderLength + 1, length - 1);
+        // Callers advance by this amount, which is 2 + length.
+        consumed = HeaderLength + length;
+        return ReadStatus.Complete;
+    }
+
+    /// <summary>Read one frame from a stream; null on a clean end before the first byte.</summary>
+    public static async Task<(byte Type, byte[] Payload)?> ReadAsync(Stream stream, CancellationToken ct)
+    {
+        var header = new byte[2];
+        // The first byte is read alone so that an end before any byte returns null. An end after
+        // that byte throws from ReadExactlyAsync.
+        int r = await stream.ReadAsync(header.AsMemory(0, 1), ct).ConfigureAwait(false);
+        if (r == 0) return null;
+        await stream.ReadExactlyAsync(header.AsMemory(1, 1), ct).ConfigureAwait(false);
+        ushort length = BinaryPrimitives.ReadUInt16BigEndian(header);
+        if (length < 1 || length > MaxPayload + 1)
+            throw new InvalidDataException("Malformed EAC frame length.");
+        byte[] body = new byte[length];
+        await stream.ReadExactlyAsync(body, ct).ConfigureAwait(false);
+        // body[0] always exists because length is at least 1. The payload is copied out and may be
+        // empty.
+        return (body[0], body.AsSpan(1).ToArray());
+    }
+}

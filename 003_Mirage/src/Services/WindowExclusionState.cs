@@ -1,0 +1,21 @@
+using System.Timers;
+using Microsoft.UI.Xaml;
+using Mirage.Models;
+using Monitor = Mirage.Models.Monitor;
+
+namespace Mirage.Services;
+
+/// <summary>
+/// Lifecycle states tracked for each excluded window.
+/// </summary>
+internal enum WindowExclusionState
+{
+    Pending,
+    Active,
+    Paused,
+    Restored,
+    WindowClosed,
+    ChangedExternally,
+    Failed,
+    Unknown
+}
