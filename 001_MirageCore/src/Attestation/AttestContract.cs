@@ -11,13 +11,17 @@ public enum AttestPolicy
     /// <summary>Maintenance time.</summary>
     Maintenance,
     /// <summary>Block.</summary>
-    Block
+    Block,
+    /// <summary>Refused on the client side: the check could not run or the server did not answer.</summary>
+    Refuse,
+    /// <summary>No policy was read.</summary>
+    Unknown,
 }
 
 /// <summary>
 /// Attestation request sent to the server.
 /// </summary>
-public sealed record AttestRequest
+public sealed partial record AttestRequest
 {
     /// <summary>Client version.</summary>
     public string ClientVersion { get; init; } = "";
@@ -25,20 +29,8 @@ public sealed record AttestRequest
     /// <summary>Manifest SHA-256.</summary>
     public string ManifestSha256 { get; init; } = "";
 
-    /// <summary>Launcher SHA-256.</summary>
-    public string LauncherSha256 { get; init; } = "";
-
-    /// <summary>Client module SHA-256.</summary>
-    public string ModuleSha256 { get; init; } = "";
-
-    /// <summary>Game executable SHA-256.</summary>
-    public string GameSha256 { get; init; } = "";
-
     /// <summary>Resource file SHA-256.</summary>
     public string ResourceSha256 { get; init; } = "";
-
-    /// <summary>Character resource file SHA-256.</summary>
-    public string CharacterResourceSha256 { get; init; } = "";
 
     /// <summary>Launcher guard checksum.</summary>
     public string LauncherGuardChecksum { get; init; } = "";
@@ -54,7 +46,7 @@ public sealed record AttestRequest
 }
 
 /// <summary>Attestation response from the server.</summary>
-public sealed record AttestResponse
+public sealed partial record AttestResponse
 {
     /// <summary>
     /// False when the field is absent from the response.
@@ -70,8 +62,6 @@ public sealed record AttestResponse
     /// </summary>
     public AttestPolicy Policy { get; init; } = AttestPolicy.Block;
     public string Message { get; init; } = "";
-    /// <summary>Attestation token.</summary>
-    public string Token { get; init; }
     /// <summary>
     /// Null when the response carries no expiry.
     /// </summary>

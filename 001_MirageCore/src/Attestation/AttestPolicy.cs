@@ -1,16 +1,5 @@
 namespace Mirage.Core.Attestation;
 
-/// <summary>What to do when attestation yields a verdict that isn't a confirmed pass.</summary>
-public enum AttestPolicy
-{
-    /// <summary>Proceed.</summary>
-    Allow,
-    /// <summary>Proceed with a loud warning on a mismatch.</summary>
-    Warn,
-    /// <summary>Refuse to connect on a mismatch.</summary>
-    Block,
-}
-
 /// <summary>Machine-readable reason codes.</summary>
 public static class AttestReason
 {

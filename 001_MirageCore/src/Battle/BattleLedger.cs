@@ -253,10 +253,11 @@ public sealed class BattleLedger
         bool takeNew = old.Wire < 0 && !(e.Wire < 0);
         ushort flags = (ushort)(old.Flags | e.Flags);
         var pick = takeNew ? e : old;
-        var merged = pick;
-        merged.Flags = flags;
-        merged.Attacker = pick.Attacker != 0 ? pick.Attacker : old.Attacker != 0 ? old.Attacker : e.Attacker;
-        have.Ev = merged;
+        have.Ev = pick with
+        {
+            Flags = flags,
+            Attacker = pick.Attacker != 0 ? pick.Attacker : old.Attacker != 0 ? old.Attacker : e.Attacker,
+        };
     }
 
     Fight NewFight(Zone z, ushort mob, Obj o, DateTimeOffset now)

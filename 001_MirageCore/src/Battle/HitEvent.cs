@@ -9,113 +9,11 @@ public readonly record struct HitEvent(
     ushort Attacker, ushort Defender, long Wire, bool Wire32, uint Rest,
     ushort Order, ushort Flags, byte Src, ushort Skill, bool Heal);
 
-/// <summary>ZONE signal consumer. Called from the receiving thread.</summary>
-public interface IZoneSink
-{
-    /// <summary>Own name, 20 bytes (0x1038).</summary>
-    void OwnName(ReadOnlySpan<byte> utf16Name30B);
-    /// <summary>Own handle (6146).</summary>
-    void OwnHandle(ushort portLocalHandle);
-    /// <summary>Player notification 7174, also each 235-byte item of 7175.</summary>
-    void Player(ushort handle, ReadOnlySpan<byte> name20B, byte sprite, uint displayResult);
-    /// <summary>Mob notification 7176, also each 149-byte item of 7177.</summary>
-    void Mob(ushort handle, ushort ecNesting);
-    /// <summary>Target info 9218.</summary>
-    void TargetInfo(ushort handle, uint hpDisplay, uint vitalX, ushort stateFlags);
-    /// <summary>Hit event (9288/9289/9298/9276/9306/9307).</summary>
-    void Hit(in HitEvent hit);
-    /// <summary>Kill record 9290 [target handle:u16][u16].</summary>
-    void Killed(ushort target, ushort reserved);
-}
-
 /// <summary>
 /// ZONE socket receive stream. Byte stream → length-prefixed messages → opcode dispatch to <see cref="IZoneSink"/>.
 /// </summary>
-public sealed class ZoneStreamReader
+public sealed partial class ZoneStreamReader
 {
-    private readonly IZoneSink _sink;
-    /// <summary>
-    /// Twice the largest framed message, so after Drain leaves at most one partial message there is
-    /// always room for another full one.
-    /// </summary>
-    private readonly byte[] _buf = new byte[MaxMessage * 2];
-    private int _have;
-
-    /// <summary>
-    /// Largest framed message is a 3-byte header plus a 65535-byte body from a 16-bit length.
-    /// </summary>
-    private const int MaxMessage = 65538;
-
-    public ZoneStreamReader(IZoneSink sink) { _sink = sink; }
-
-    public bool Broken { get; private set; }
-    public long Messages { get; private set; }
-
-    public void Feed(ReadOnlySpan<byte> data)
-    {
-        // Broken is sticky. Once it is set, every later Feed is ignored. Any exception sets it,
-        // including one thrown by the sink.
-        if (Broken) return;
-        try
-        {
-            while (data.Length > 0)
-            {
-                int w = Math.Min(data.Length, _buf.Length - _have);
-                if (w == 0) { Broken = true; return; }
-                data.Slice(0, w).CopyTo(_buf.AsSpan(_have));
-                _have += w;
-                data = data.Slice(w);
-                // Draining after each copy frees buffer space before the rest of the input is
-                // copied in.
-                Drain();
-            }
-        }
-        catch { Broken = true; }
-    }
-
-    /// <summary>1B length (0 = 2B little-endian length follows), then the message starting with a 2B little-endian opcode.</summary>
-    private void Drain()
-    {
-        int off = 0;
-        while (true)
-        {
-            int avail = _have - off;
-            if (avail < 1) break;
-            int len = _buf[off];
-            int hdrLen = 1;
-            // A zero length byte escapes to a 16-bit length. For example, 00 2C 01 gives length
-            // 300 and a 3-byte header.
-            if (len == 0)
-            {
-                if (avail < 3) break;
-                len = _buf[off + 1] | (_buf[off + 2] << 8);
-                hdrLen = 3;
-            }
-            // An incomplete message stays in the buffer until more bytes arrive.
-            if (avail < hdrLen + len) break;
-            // The length includes the opcode, so bodies under 2 bytes have none and are consumed
-            // without dispatch.
-            if (len >= 2)
-            {
-                // This span points into _buf and is overwritten by later compaction. The sink must
-                // copy anything it keeps.
-                var msg = _buf.AsSpan(off + hdrLen, len);
-                Messages++;
-                Dispatch(BinaryPrimitives.ReadUInt16LittleEndian(msg), msg.Slice(2));
-            }
-            off += hdrLen + len;
-        }
-        if (off > 0)
-        {
-            // Moves the unconsumed tail to the front so the next pass starts at offset zero.
-            _buf.AsSpan(off, _have - off).CopyTo(_buf);
-            _have -= off;
-        }
-    }
-
-    private static ushort U16(ReadOnlySpan<byte> b, int at) => BinaryPrimitives.ReadUInt16LittleEndian(b.Slice(at));
-    private static uint U32(ReadOnlySpan<byte> b, int at) => BinaryPrimitives.ReadUInt32LittleEndian(b.Slice(at));
-
     /// <summary>Decodes one message and forwards it to <see cref="IZoneSink"/>.</summary>
     public void Dispatch(ushort op, ReadOnlySpan<byte> b)
     {

@@ -8,13 +8,13 @@ namespace Mirage.Core.Eos;
 /// so the daemon, the mock daemon and the tests all drive the same code.
 /// Strings travel as ASCII or UTF-8.
 /// </summary>
-public static class EacChannel
+public static partial class EacChannel
 {
     public static ReadOnlySpan<byte> Magic => "MRG7"u8;
     public const int MagicLength = 4;
     public const byte Version = 1;
 
-    // Daemon -> game.
+    // Game -> daemon.
     public const byte ClientHello = 0x01;
     public const byte Message = 0x02;
     public const byte Ping = 0x03;
@@ -22,7 +22,7 @@ public static class EacChannel
     // Token refresh for an already-started client.
     public const byte TokenUpdate = 0x05;
 
-    // Game -> daemon.
+    // Daemon -> game.
     public const byte ServerHello = 0x01;
     /// <summary>
     /// These codes reuse 0x01 to 0x05 from the other direction, so a type byte only has meaning
@@ -43,10 +43,6 @@ public static class EacChannel
     /// <summary>Daemon's greeting: the game's identity token and product user id.</summary>
     public static byte[] BuildClientHello(string token, string productUserId)
         => EacFrame.Build(ClientHello, Encoding.ASCII.GetBytes($"K {token}\nP {productUserId ?? ""}\n"));
-
-    // Empty, or exactly 32 lowercase hex chars (EOS product user id).
-    public static bool IsValidProductUserId(string id) =>
-        string.IsNullOrEmpty(id) || (id.Length == 32 && id.All(c => c is (>= '0' and <= '9') or (>= 'a' and <= 'f')));
 
     /// <summary>
     /// Parses "K &lt;token&gt;\nP &lt;puid&gt;\n".
@@ -154,21 +150,4 @@ public static class EacChannel
         return true;
     }
 
-    /// <summary>One line, no control characters: nothing in EOS's text is ours to trust, and one embedded newline would paint over our own UI.</summary>
-    public static string CleanText(string text, int max = MaxTextLength)
-    {
-        // Clipping happens before replacement, so the result is at most max chars. Spaces become
-        // '_' too, so "a b\nc" becomes "a_b_c".
-        string s = Clip(text, max);
-        var sb = new StringBuilder(s.Length);
-        foreach (char c in s)
-            sb.Append(char.IsControl(c) || char.IsWhiteSpace(c) ? '_' : c);
-        return sb.ToString();
-    }
-
-    /// <summary>
-    /// Null and empty both give "".
-    /// </summary>
-    private static string Clip(string text, int max) =>
-        string.IsNullOrEmpty(text) ? "" : text.Length <= max ? text : text[..max];
 }

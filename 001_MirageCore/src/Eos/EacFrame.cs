@@ -9,7 +9,7 @@ namespace Mirage.Core.Eos;
 /// <see cref="ReadAsync"/>; the rest works over spans, which is what lets the
 /// parsers be exercised without a network.
 /// </summary>
-public static class EacFrame
+public static partial class EacFrame
 {
     /// <summary>The gateway's own ceiling. A body is a key handoff or a short report, never a file.</summary>
     public const int MaxPayload = 2048;
@@ -39,33 +39,6 @@ public static class EacFrame
         Complete,
         /// <summary>The length field is impossible. The sender is not speaking the protocol; close.</summary>
         Malformed,
-    }
-
-    /// <summary>
-    /// Peel one frame off the front of a buffer. <paramref name="payload"/> is a
-    /// view into <paramref name="buffer"/>, valid only while it is.
-    /// </summary>
-    public static ReadStatus TryRead(ReadOnlySpan<byte> buffer, out byte type, out ReadOnlySpan<byte> payload, out int consumed)
-    {
-        type = 0;
-        payload = default;
-        consumed = 0;
-        if (buffer.Length < HeaderLength)
-            return ReadStatus.NeedMore;
-        // The length is judged before waiting for the body, so a bad prefix fails after two bytes
-        // instead of stalling.
-        ushort length = BinaryPrimitives.ReadUInt16BigEndian(buffer);
-        // A frame always carries at least its type byte, and never more than a
-        // payload plus that one byte.
-        if (length < 1 || length > MaxPayload + 1)
-            return ReadStatus.Malformed;
-        if (buffer.Length < HeaderLength + length)
-            return ReadStatus.NeedMore;
-        type = buffer[HeaderLength];
-        payload = buffer.Slice(HeaderLength + 1, length - 1);
-        // Callers advance by this amount, which is 2 + length.
-        consumed = HeaderLength + length;
-        return ReadStatus.Complete;
     }
 
     /// <summary>Read one frame from a stream; null on a clean end before the first byte.</summary>

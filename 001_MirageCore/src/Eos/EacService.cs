@@ -10,7 +10,7 @@ namespace Mirage.Core.Eos;
 /// Framing and endianness match the gateway's two legs byte for byte — a
 /// big-endian uint16 length, one type byte, then the body.
 /// </summary>
-public static class EacService
+public static partial class EacService
 {
     public const byte Version = 1;
 
@@ -102,52 +102,6 @@ public static class EacService
         if (payload.Length < 4) return false;
         id = BinaryPrimitives.ReadUInt32BigEndian(payload);
         data = payload[4..];
-        return true;
-    }
-
-    public static byte[] BuildActionRequired(uint id, uint action, uint reason, string text)
-    {
-        // The text is cleaned on both build and parse, so neither side depends on the other having
-        // done it.
-        byte[] t = Encoding.UTF8.GetBytes(EacChannel.CleanText(text));
-        var b = new byte[12 + t.Length];
-        BinaryPrimitives.WriteUInt32BigEndian(b, id);
-        BinaryPrimitives.WriteUInt32BigEndian(b.AsSpan(4), action);
-        BinaryPrimitives.WriteUInt32BigEndian(b.AsSpan(8), reason);
-        t.CopyTo(b, 12);
-        return EacFrame.Build(ActionRequired, b);
-    }
-
-    public static bool TryParseActionRequired(ReadOnlySpan<byte> payload, out uint id, out uint action, out uint reason, out string text)
-    {
-        id = action = reason = 0; text = "";
-        // An empty text is valid.
-        if (payload.Length < 12) return false;
-        id = BinaryPrimitives.ReadUInt32BigEndian(payload);
-        action = BinaryPrimitives.ReadUInt32BigEndian(payload[4..]);
-        reason = BinaryPrimitives.ReadUInt32BigEndian(payload[8..]);
-        text = EacChannel.CleanText(Encoding.UTF8.GetString(payload[12..]));
-        return true;
-    }
-
-    public static byte[] BuildHello(bool sdkReady, string info)
-    {
-        byte[] t = Encoding.UTF8.GetBytes(EacChannel.CleanText(info, 120));
-        var b = new byte[2 + t.Length];
-        b[0] = Version;
-        b[1] = (byte)(sdkReady ? FlagSdkReady : 0);
-        t.CopyTo(b, 2);
-        return EacFrame.Build(Hello, b);
-    }
-
-    public static bool TryParseHello(ReadOnlySpan<byte> payload, out bool sdkReady, out string info)
-    {
-        sdkReady = false; info = "";
-        // A version mismatch rejects the whole hello.
-        if (payload.Length < 2 || payload[0] != Version) return false;
-        // Unknown flag bits are ignored.
-        sdkReady = (payload[1] & FlagSdkReady) != 0;
-        info = EacChannel.CleanText(Encoding.UTF8.GetString(payload[2..]), 120);
         return true;
     }
 }

@@ -6,7 +6,7 @@ namespace Mirage.Core.Net;
 
 /// Per-IP caps on backup downloads: how many may run at once, and how many bytes each address
 /// may fetch per hour.
-public sealed class DownloadLimiter
+public sealed partial class DownloadLimiter
 {
     public enum Refusal { None, Concurrent, Hourly }
 
@@ -109,32 +109,6 @@ public sealed class DownloadLimiter
         // The lease releases only the slot. Bytes stay charged for the full hour even if the
         // transfer is cut short.
         return new Lease(e);
-    }
-
-    /// One refusal log line per address per ten minutes.
-    public bool ShouldLogRefusal(IPAddress? address)
-    {
-        // No entry means nothing has been refused or logged for this address yet.
-        if (!_entries.TryGetValue(Normalize(address!), out var entry)) return true;
-        lock (entry)
-        {
-            var now = _clock();
-            // LastRefusalLogged starts at MinValue, so the first refusal always logs.
-            if (now - entry.LastRefusalLogged < TimeSpan.FromMinutes(10)) return false;
-            entry.LastRefusalLogged = now;
-            return true;
-        }
-    }
-
-    /// (bytes downloaded in the last hour, active downloads) — for the log line.
-    public (long Bytes, int Active) Usage(IPAddress? address)
-    {
-        if (!_entries.TryGetValue(Normalize(address!), out var entry)) return (0, 0);
-        lock (entry)
-        {
-            Prune(entry, _clock());
-            return (entry.Sum, entry.Active);
-        }
     }
 
     /// How many bytes a GET will actually deliver — the range, not the file, so resuming a

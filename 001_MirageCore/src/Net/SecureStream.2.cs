@@ -9,79 +9,8 @@ namespace Mirage.Core.Net;
 /// A bi-directional encrypted stream: reads/writes of arbitrary size on the
 /// plaintext side, length-prefixed AEAD records on the inner stream. Writers
 /// may share the stream, so a write lock serialises the sealer.
-public sealed class SecureStream : Stream
+public sealed partial class SecureStream : Stream
 {
-    /// <summary>
-    /// Client-to-server records use the C2s key, IV and direction number 1; server-to-client
-    /// records use S2c and 2. Both ends must agree on this pairing, or no record will open.
-    /// </summary>
-    private readonly Stream _inner;
-    private readonly SecureChannel.Sealer _out;
-    private readonly SecureChannel.Opener _in;
-    private readonly SemaphoreSlim _writeLock = new(1, 1);
-    private readonly byte[] _header = new byte[2];
-
-    private byte[] _plain = Array.Empty<byte>();
-    private int _plainPos;
-    private int _plainLen;
-    private bool _dead;
-
-    public long BytesIn { get; private set; }
-    public long BytesOut { get; private set; }
-    public long RecordsIn => _in.Sequence;
-    public long RecordsOut => _out.Sequence;
-
-    public SecureStream(Stream inner, SecureChannel.Keys keys, bool isServer)
-    {
-        _inner = inner;
-        _out = isServer
-            ? new SecureChannel.Sealer(keys.S2cKey, keys.S2cIv, 2)
-            : new SecureChannel.Sealer(keys.C2sKey, keys.C2sIv, 1);
-        _in = isServer
-            ? new SecureChannel.Opener(keys.C2sKey, keys.C2sIv, 1)
-            : new SecureChannel.Opener(keys.S2cKey, keys.S2cIv, 2);
-    }
-
-    public override bool CanRead => true;
-    public override bool CanWrite => true;
-    public override bool CanSeek => false;
-    public override long Length => throw new NotSupportedException();
-    public override long Position
-    {
-        get => throw new NotSupportedException();
-        set => throw new NotSupportedException();
-    }
-
-    public override void Flush() => _inner.Flush();
-    public override Task FlushAsync(CancellationToken ct) => _inner.FlushAsync(ct);
-    public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
-    public override void SetLength(long value) => throw new NotSupportedException();
-    /// <summary>
-    /// Only the async overloads work, so callers must read and write asynchronously.
-    /// </summary>
-    public override int Read(byte[] buffer, int offset, int count) => throw new NotSupportedException("async only");
-    public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException("async only");
-
-    public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken ct = default)
-    {
-        if (buffer.Length == 0) return 0;
-        if (_dead) throw new SecureChannelException("dead");
-        // This is a loop so that a record which opens to zero bytes is skipped. Returning 0 here
-        // would look like end of stream.
-        while (_plainPos >= _plainLen)
-        {
-            if (!await NextRecordAsync(ct).ConfigureAwait(false)) return 0; // EOF at a record boundary
-        }
-        var n = Math.Min(buffer.Length, _plainLen - _plainPos);
-        _plain.AsSpan(_plainPos, n).CopyTo(buffer.Span);
-        _plainPos += n;
-        BytesIn += n;
-        return n;
-    }
-
-    public override Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken ct) =>
-        ReadAsync(buffer.AsMemory(offset, count), ct).AsTask();
-
     private async Task<bool> NextRecordAsync(CancellationToken ct)
     {
         // allowEmpty makes a close before any header byte a clean end. A close after one header

@@ -4,7 +4,7 @@ namespace Mirage.Core.Patching;
 
 // pass a CancellationToken for files that can be huge, since the cancel
 // button should actually stop hashing instead of waiting for it to finish
-public static class Hashing
+public static partial class Hashing
 {
     // hashes bytes that are already in memory
     public static string Sha256Hex(ReadOnlySpan<byte> data)
@@ -22,14 +22,4 @@ public static class Hashing
         return Convert.ToHexStringLower(hash);
     }
 
-    /// <summary>
-    /// synchronous flavour of <see cref="Sha256FileAsync"/>
-    /// </summary>
-    public static string Sha256File(string path)
-    {
-        // this cannot be cancelled and reads the whole file before it returns.
-        using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
-        var hash = SHA256.HashData(fs);
-        return Convert.ToHexStringLower(hash);
-    }
 }

@@ -9,17 +9,8 @@ namespace Mirage.Core.Patching;
 /// PKCS#8 for the private half, SubjectPublicKeyInfo for the public one. the
 /// verifying side is Core/Security/P256Verify.cs
 /// </summary>
-public static class ManifestSigner
+public static partial class ManifestSigner
 {
-    /// <summary>
-    /// makes a fresh P-256 key pair as PEM text
-    /// </summary>
-    public static (string PrivateKeyPem, string PublicKeyPem) GenerateKeyPair()
-    {
-        using var ecdsa = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        return (ecdsa.ExportPkcs8PrivateKeyPem(), ecdsa.ExportSubjectPublicKeyInfoPem());
-    }
-
     // the signature is base64 of the DER-encoded ECDSA signature over SHA-256 of the bytes
     public static string Sign(ReadOnlySpan<byte> manifestBytes, string privateKeyPem)
     {

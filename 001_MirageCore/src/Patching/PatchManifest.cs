@@ -6,7 +6,7 @@ namespace Mirage.Core.Patching;
 
 // the signed list of a release's files - see PatchPlanner for the side that compares it
 // against what is on disk
-public sealed class PatchManifest
+public sealed partial class PatchManifest
 {
     // required - DateTimeOffset has no "unset" the way a string does, so it is
     // always given explicitly
@@ -43,21 +43,12 @@ public sealed class PatchManifest
     public static PatchManifest FromBytes(ReadOnlySpan<byte> bytes)
         => JsonSerializer.Deserialize<PatchManifest>(bytes, JsonOptions)
             ?? throw new InvalidDataException("Manifest is empty.");
-
-    // signing is over exact bytes, so this has to be deterministic forever -
-    // changing casing or anything else here invalidates every signed manifest
-    public static readonly JsonSerializerOptions JsonOptions = new()
-    {
-        WriteIndented = true,
-        PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
-        DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
-    };
 }
 
 /// <summary>
 /// one file of the manifest: its path under the game folder, its size and its SHA-256
 /// </summary>
-public sealed class PatchFile
+public sealed partial class PatchFile
 {
     /// <summary>
     /// taken relative to the game folder through SafePath.Combine, and matched without regard to

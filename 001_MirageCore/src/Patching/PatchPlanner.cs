@@ -1,6 +1,6 @@
 namespace Mirage.Core.Patching;
 
-public static class PatchPlanner
+public static partial class PatchPlanner
 {
     /// <summary>
     /// progress reports (files hashed so far, files to hash). installed maps a path to the
@@ -56,7 +56,8 @@ public static class PatchPlanner
                 confirmed[file.Path] = file.Sha256;
             else
                 needs[toHash[hashed]] = true;
-            progress?.Report((++hashed, toHash.Count));
+            hashed++;
+            progress?.Report((hashed, toHash.Count));
         }
         var needed = new List<PatchFile>();
         // long, so sizes above 2 GB add up without overflow.

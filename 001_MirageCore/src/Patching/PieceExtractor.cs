@@ -120,7 +120,8 @@ public static class PieceExtractor
             // The sidecar is committed before the zip is deleted, so a zip never disappears
             // without an index that names it.
             File.Move(pendingIndex, indexPath, true);
-            Directory.Delete(tempRoot, true);
+            // A piece with no files never made its temp folder.
+            if (Directory.Exists(tempRoot)) Directory.Delete(tempRoot, true);
             File.Delete(zipPath);
             return new Result(parsedIndex.Files.Count, parsedIndex.Files.Sum(f => f.Size), removed);
         }
@@ -194,6 +195,8 @@ public static class PieceExtractor
             if (!PieceEntryPath.IsSafe(entry.FullName) && entry.FullName != PieceIndex.EntryName)
                 throw new InvalidDataException($"piece {name}: unsafe entry path");
         }
+        if (zip.Entries.GroupBy(e => e.FullName, StringComparer.Ordinal).Any(g => g.Count() > 1))
+            throw new InvalidDataException($"piece {name}: repeated entry name");
 
         var files = zip.Entries.Where(e => e.FullName != PieceIndex.EntryName).ToList();
         if (files.Count != count)

@@ -63,7 +63,7 @@ public sealed class LaunchEnvPublisher : IDisposable
     /// <returns>The live placement, or null when there is nothing to publish.</returns>
     public static LaunchEnvPublisher? PublishIfWine(
         uint gameProcessId, string imageName, HashSet<int>? before,
-        IEnumerable<KeyValuePair<string, string>> values, Action<string>? log = null)
+        IEnumerable<KeyValuePair<string, string?>> values, Action<string>? log = null)
     {
         if (!UnderWine) return null;
         try

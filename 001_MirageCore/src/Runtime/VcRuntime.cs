@@ -18,12 +18,6 @@ public enum VcRuntimeOutcome
     NoInstaller,
 }
 
-/// <summary>
-/// ExitCode is 0 wherever the installer was not run or gave no exit code: Present, NoInstaller,
-/// OutdatedKept, TimedOut and InstallerNotStarted.
-/// </summary>
-public readonly record struct VcRuntimeResult(VcRuntimeOutcome Outcome, int ExitCode);
-
 // looks at the visual c++ 2015 - 2022 runtime in the system folder, and runs the bundled installer
 // when it is missing or older than that installer. the installer raises itself if it has to; this
 // program does not. a runtime that is only outdated is offered once per bundled installer version,

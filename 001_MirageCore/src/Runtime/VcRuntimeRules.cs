@@ -70,11 +70,16 @@ public static class VcRuntimeRules
     internal static Version Min(Version a, Version b) => a <= b ? a : b;
 }
 
-/// <summary>What the visible launch must do about the game's runtime.</summary>
+/// <summary>
+/// What the visible launch must do about the game's runtime. ExitCode is 0 wherever the installer
+/// was not run or gave no exit code: Present, NoInstaller, OutdatedKept, TimedOut and
+/// InstallerNotStarted.
+/// </summary>
 public sealed record VcRuntimeResult(VcRuntimeOutcome Outcome, int ExitCode = 0)
 {
     /// <summary>True when the game may be started after this result.</summary>
-    public bool MayPlay => Outcome <= VcRuntimeOutcome.SessionPolicyBlocked;
+    public bool MayPlay => Outcome is VcRuntimeOutcome.Present or VcRuntimeOutcome.Installed
+        or VcRuntimeOutcome.AlreadyCurrent or VcRuntimeOutcome.OutdatedKept;
 
-    public bool NeedsRestart => Outcome == VcRuntimeOutcome.StillMissing;
+    public bool NeedsRestart => Outcome == VcRuntimeOutcome.RestartNeeded;
 }

@@ -8,7 +8,7 @@ namespace Mirage.Core.Shn;
 /// 16-byte header / 56-byte-per-column schema / 2-byte-length-prefixed-record layout, and a per-type value parser covering
 /// types 1/2/3/5/9/11/12/13/16/18/20/21/22/24/27 and the byte-range string type-26.
 /// </summary>
-public static class ShnReader
+public static partial class ShnReader
 {
     // YghD/FDS CRT1 .shn layout:
     //   bytes [0..32)  kept as-is as the table's crypt header
@@ -457,80 +457,6 @@ public static class ShnReader
         }
 
         return new ShnRaw(body, columns, resolvedEncoding, (int)recordCount, (int)unitSize, rowOffsets, columnOffsets, ShnTable.JsonKeysFor(columns));
-    }
-
-    /// <summary>
-    /// Checks the declared size of an already-read .shn file and returns its decrypted payload.
-    /// </summary>
-    public static byte[] DecryptPayload(byte[] raw, string path)
-    {
-        if (raw.Length < PayloadAt)
-            throw new ShnError($"{path}: too small ({raw.Length} bytes) to be a .shn file");
-
-        int totalSize = BinaryPrimitives.ReadInt32LittleEndian(raw.AsSpan(SizeFieldAt));
-        int payloadLength = totalSize - PayloadAt;
-        if (payloadLength < 0 || PayloadAt + payloadLength > raw.Length)
-            throw new ShnError($"{path}: declared total size {totalSize} implies a payload of {payloadLength} bytes, which does not fit in a {raw.Length}-byte file");
-
-        return ShnCipher.Transform(raw.AsSpan(PayloadAt, payloadLength));
-    }
-
-    /// <summary>
-    /// Describes which row, column and byte within that field a decrypted-payload offset falls into.
-    /// </summary>
-    public static string LocateDiffInRows(byte[] decryptedPayload, List<ShnColumn> columns, int recordCount, int defaultRecordLength, int firstDiffPos)
-    {
-        // This assumes the same 16-byte header and 56-byte schema entries that the readers walk,
-        // so it matches their starting pos.
-        int rowsStart = 16 + 56 * columns.Count;
-        if (firstDiffPos < rowsStart)
-            return "the file header/column-schema region (before any row data) differs -- not a single-row edit";
-
-        bool hasTrailing = columns.Count > 0 && columns[^1].Type == TrailingStringType;
-        int recordStart = rowsStart;
-        for (int rec = 0; rec < recordCount; rec++)
-        {
-            // A length prefix past the end stops the walk, and the offset is then reported as
-            // lying beyond the rows.
-            if (recordStart + 2 > decryptedPayload.Length)
-                break;
-            ushort rowLength = BinaryPrimitives.ReadUInt16LittleEndian(decryptedPayload.AsSpan(recordStart));
-            // Row lengths come from the payload being examined, and recordEnd includes the 2-byte
-            // prefix.
-            int recordEnd = recordStart + rowLength;
-            if (firstDiffPos < recordEnd)
-            {
-                int fieldStart = recordStart + 2;
-                foreach (var col in columns)
-                {
-                    // These widths must match the ones the readers consume, or later columns would
-                    // be reported shifted.
-                    int width = ColumnWidthForDiff(col, rowLength, defaultRecordLength, hasTrailing);
-                    if (firstDiffPos < fieldStart + width)
-                        return $"row {rec}, column {ShnEncoding.Quote(col.Name)}, byte {firstDiffPos - fieldStart} within that field.";
-                    fieldStart += width;
-                }
-                return $"row {rec} (falls after all known columns' widths -- could not map to a specific column)";
-            }
-            recordStart = recordEnd;
-        }
-        // Reached when the offset lies past every walked row. The count is the distance past the
-        // last row's end.
-        return $"{firstDiffPos - recordStart} bytes past what the rebuild produced, no content difference -- likely a trailing length/padding-only difference";
-    }
-
-    private static int ColumnWidthForDiff(ShnColumn col, int rowLength, int defaultRecordLength, bool hasTrailing)
-    {
-        // A fixed-width type maps by its declared Length here, not by its natural size.
-        if (FixedWidthByType.ContainsKey(col.Type))
-            return col.Length;
-        if (col.Type == FloatType)
-            return 4;
-        if (FixedStringTypes.Contains(col.Type))
-            return col.Length;
-        if (col.Type == TrailingStringType)
-            return Math.Max(0, rowLength - defaultRecordLength + col.Length);
-        return col.Length;
     }
 
     private static readonly int[] HexBytesTypes = [28, 29, 30];
