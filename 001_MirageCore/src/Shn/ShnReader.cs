@@ -301,10 +301,10 @@ public static partial class ShnReader
         {
             // This is the same width rule as in CollectStringSpans, and the two must stay
             // identical or phases 1 and 2 disagree.
-            int width = rowLength - defaultRecordLength + col.Length;
-            if (width < 0)
-                throw new ShnError($"column {ShnEncoding.Quote(col.Name)}: computed trailing-string width {width} < 0");
-            return (ShnEncoding.DecodeText(body.AsSpan(pos, width), encoding), width);
+            int trailingWidth = rowLength - defaultRecordLength + col.Length;
+            if (trailingWidth < 0)
+                throw new ShnError($"column {ShnEncoding.Quote(col.Name)}: computed trailing-string width {trailingWidth} < 0");
+            return (ShnEncoding.DecodeText(body.AsSpan(pos, trailingWidth), encoding), trailingWidth);
         }
 
         // Any other type (e.g. the byte-array types 28/29/30) is rendered as the hex of its declared bytes.
