@@ -10,7 +10,7 @@ public sealed record FightRecord(
     string Zone, ushort MobId,
     DateTimeOffset Start, DateTimeOffset End,
     ulong Total, uint MaxHp, ulong Unattributed,
-    IReadOnlyList<FightPlayer> Players, byte[] Killer);
+    IReadOnlyList<FightPlayer> Players, byte[]? Killer);
 
 /// <summary>
 /// Per-player totals for one fight.

@@ -171,7 +171,7 @@ public sealed class BattleLedger
         {
             f = NewFight(z, e.Defender, obj, now);
         }
-        else if (u < f.Final.PrevU - 1000 && f.LastHp > 0 && e.Rest > f.LastHp)
+        else if (f.Final.PrevU != long.MinValue && u < f.Final.PrevU - 1000 && f.LastHp > 0 && e.Rest > f.LastHp)
         {
             Retire(z, e.Defender, now);
             obj.Reset();
@@ -404,13 +404,16 @@ public sealed class BattleLedger
 
     void Apply(Zone z, Fight f, Totals t, long u, Entry en, bool outOfOrder)
     {
+        // Only the real totals touch the fight and the zone; the snapshot clone commits nothing.
+        bool real = t == f.Final;
         if (en.IsPoint)
         {
             if (!outOfOrder)
             {
                 t.PrevU = u;
                 t.PrevHp = en.Hp;
-                f.LastHp = en.Hp;
+                if (real)
+                    f.LastHp = en.Hp;
                 if (en.Hp > 0)
                     t.LastAlive = en.Hp;
             }
@@ -440,14 +443,14 @@ public sealed class BattleLedger
         }
         else if (e.Rest == 0 && !t.FirstHitDone && f.MaxHp > 0)
         {
-            dmg = OneHitKill(z, in e, f.MaxHp, ref flags);
+            dmg = OneHitKill(z, in e, f.MaxHp, real, ref flags);
         }
         else if (chained && prevHp >= e.Rest)
         {
             dmg = prevHp.Value - e.Rest;
             if (e.Wire < 0)
                 flags |= FlagDerived;
-            else if (!e.Wire32 && dmg > (ulong)e.Wire && ((dmg - (ulong)e.Wire) & 0xFFFF) == 0)
+            else if (real && !e.Wire32 && dmg > (ulong)e.Wire && ((dmg - (ulong)e.Wire) & 0xFFFF) == 0)
                 Learn(z, in e, dmg);
         }
         else if (e.Wire >= 0 && (e.Wire32 || e.Wire == 0))
@@ -475,7 +478,8 @@ public sealed class BattleLedger
         }
         if (e.Rest > 0 && !outOfOrder)
             t.LastAlive = e.Rest;
-        f.LastHp = e.Rest;
+        if (real)
+            f.LastHp = e.Rest;
         t.FirstHitDone = true;
         t.Total += dmg;
 
@@ -510,7 +514,7 @@ public sealed class BattleLedger
             t.KillCounted = true;
             // Only the real totals mark the object dead; the snapshot clone applies pending
             // entries without touching object state.
-            if (t == f.Final)
+            if (real)
                 z.ObjOf(f.Mob).DiedAt = en.At;
         }
 
@@ -558,7 +562,7 @@ public sealed class BattleLedger
         return wire;
     }
 
-    ulong OneHitKill(Zone z, in HitEvent e, uint maxHp, ref ushort flags)
+    ulong OneHitKill(Zone z, in HitEvent e, uint maxHp, bool learn, ref ushort flags)
     {
         if (e.Wire <= 0)
         {
@@ -579,7 +583,7 @@ public sealed class BattleLedger
         // wire=34464, (100000-34464)&0xFFFF is 0, so dmg is 100000; with wire=500 the result is
         // 100000-(99500&0xFFFF)=66036.
         ulong dmg = maxHp - ((maxHp - wire) & 0xFFFF);
-        if (dmg == maxHp && dmg > wire)
+        if (learn && dmg == maxHp && dmg > wire)
             Learn(z, in e, dmg);
         if (dmg != wire)
             flags |= FlagDerived;
@@ -712,15 +716,21 @@ public sealed class BattleLedger
 
         foreach (var z in mine.Concat(others))
         {
-            var text = SnapshotIn(z, mob, preferDead);
+            var text = SnapshotIn(z, mob, preferDead, out var ended);
+            // Settled lines the snapshot applied may have ended the fight: it is reported here,
+            // off the lock, once, as a hit or a notice would have.
+            if (ended != null)
+                FightEnded?.Invoke(ended);
+            DrainRecords();
             if (text != null)
                 return text;
         }
         return null;
     }
 
-    string? SnapshotIn(Zone z, ushort mob, bool preferDead)
+    string? SnapshotIn(Zone z, ushort mob, bool preferDead, out string? ended)
     {
+        ended = null;
         var now = _now();
         long Ago(DateTimeOffset at) => Math.Max(0, (long)(now - at).TotalMilliseconds);
 
@@ -729,7 +739,10 @@ public sealed class BattleLedger
             z.Fights.TryGetValue(mob, out var live);
             z.Previous.TryGetValue(mob, out var previous);
             if (live != null)
+            {
                 Finalize(z, live, now, false);
+                ended = EndLine(z, live);
+            }
             var f = live;
             // A live fight still in progress gives way to a dead previous one when the caller
             // prefers finished fights.
