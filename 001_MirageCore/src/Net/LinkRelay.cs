@@ -117,7 +117,14 @@ public sealed class LinkRelay : IDisposable
                         if (got.Count > 0) await stream.WriteAsync(buf.AsMemory(0, got.Count), both.Token);
                     }
                 });
-                await Task.WhenAny(gameToRelay, relayToGame); // either end going away ends the carry
+                // either end going away ends the carry
+                if (await Task.WhenAny(gameToRelay, relayToGame) == gameToRelay && ws.State == WebSocketState.Open)
+                {
+                    // The game is gone: the Close frame goes out before the pumps are stopped,
+                    // since cancelling the receive aborts the WebSocket.
+                    using var closing = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+                    await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", closing.Token);
+                }
                 // This stops whichever pump is still running.
                 both.Cancel();
             }
