@@ -468,7 +468,7 @@ public static class CrashReporter
             Directory.CreateDirectory(outDir);
             var cfg = LauncherConfig.Load();
             var report = Build(cfg, 0xC0000005, TimeSpan.FromSeconds(5), 0, 0, true);
-            File.WriteAllText(System.IO.Path.Combine(outDir, "crash_report.json"), report.ToJson(indent: true));
+            File.WriteAllText(System.IO.Path.Combine(outDir, "crash_report.json"), report.ToJson(pretty: true));
             lines.Add("built: ok");
             lines.Add("signature: " + report.Signature());
 

@@ -123,8 +123,8 @@ public static class LinkRoute
             if (_relay is null && LinkRouteRules.UsesRelay(choice))
                 Start(choice switch
                 {
-                    LinkRouteRules.Choice.HintedRelay => "[LK-15]",
-                    LinkRouteRules.Choice.AlwaysChosen => "[LK-16]",
+                    LinkRouteRules.Choice.RelayAfterDrop => "[LK-15]",
+                    LinkRouteRules.Choice.RelaySwitch => "[LK-16]",
                     _ => "[LK-06]"
                 });
         }
