@@ -68,12 +68,6 @@ public sealed class IntegrityModule : IIntegrityModule
 			var matches = string.Equals(local, file.Sha256, StringComparison.OrdinalIgnoreCase);
 			findings.Add(new FileFinding(file.Path, matches, file.Sha256, local));
 
-			// This is reached only after the IsChecked skip. The game hash therefore stays empty
-			// unless the executable's path is itself a table or character path and the file
-			// exists.
-			if (string.Equals(file.Path, manifest.GameExecutable, StringComparison.OrdinalIgnoreCase))
-				game = local;
-
 			// A file is measured here by its lower-cased path together with its
 			// bytes, rather than by the bytes alone: the same bytes at two of the
 			// listed paths would otherwise produce the same measurement.
@@ -93,6 +87,11 @@ public sealed class IntegrityModule : IIntegrityModule
 				characterDataSeen = true;
 			}
 		}
+
+		// The game executable is hashed whether or not the attestation measures it as a file.
+		var gamePath = SafePath.Combine(clientDirectory, manifest.GameExecutable);
+		if (File.Exists(gamePath))
+			game = await Hashing.Sha256FileAsync(gamePath, ct).ConfigureAwait(false);
 
 		var manifestSha = Hashing.Sha256Hex(manifest.ToBytes());
 
