@@ -61,5 +61,14 @@ public static class NewClientHealth
         return null;
     }
 
-    public enum Verdict { Ran, RendererFailed }
+    public enum Verdict
+    {
+        Ran,
+        RendererFailed,
+        /// <summary>The log could not be read, so nothing can be said.</summary>
+        Inconclusive,
+        /// <summary>The game came up without its portrait art. No rule here gives this verdict
+        /// yet; the launcher names it where it reports a run.</summary>
+        PortraitGap,
+    }
 }

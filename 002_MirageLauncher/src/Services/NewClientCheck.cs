@@ -26,7 +26,7 @@ namespace Mirage.Launcher.Services
                 List<string> tail = Tail(logPath, 200);
                 NewClientHealth.Verdict verdict = NewClientHealth.Judge(tail);
 
-                if (verdict == NewClientHealth.Verdict.Dead)
+                if (verdict == NewClientHealth.Verdict.RendererFailed)
                 {
                     AppLog.Write("[NC-11]");
                     Directory.CreateDirectory(Path.GetDirectoryName(MarkerPath));

@@ -1410,7 +1410,7 @@ public sealed class MainViewModel : ObservableObject
                 {
                     // The health callback may come from another thread, so the dialog is posted to
                     // the dispatcher.
-                    if (verdict == NewClientHealth.Verdict.AskUser)
+                    if (verdict == NewClientHealth.Verdict.RendererFailed)
                         Application.Current?.Dispatcher.BeginInvoke(ShowNewClientGpuDialogAsync);
                 });
         }
