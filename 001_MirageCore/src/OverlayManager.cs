@@ -22,7 +22,7 @@ public sealed class OverlayManager : IDisposable
         OverlayNative.WsExTransparent | OverlayNative.WsExToolWindow | OverlayNative.WsExNoActivate;
     private readonly OverlayNative.WindowProc _windowProc;
     private readonly string? _markerLabel;
-    private readonly uint _threadId = OverlayNative.GetCurrentThreadId();
+    private readonly uint _threadId;
     private readonly string _className = "Mirage.Overlay." + Guid.NewGuid().ToString("N");
     private readonly Dictionary<Guid, Entry> _entries = [];
     private readonly HashSet<nint> _markers = [];
@@ -49,6 +49,7 @@ public sealed class OverlayManager : IDisposable
         _windowProc = WndProc;
         if (!OperatingSystem.IsWindowsVersionAtLeast(10, 0, 19041) || !Environment.Is64BitProcess)
             throw new PlatformNotSupportedException("Mirage benötigt Windows 10 Version 2004 oder neuer und einen nativen 64-Bit-Prozess.");
+        _threadId = OverlayNative.GetCurrentThreadId();
 
         try
         {
