@@ -10,7 +10,7 @@ namespace Mirage.Browser;
 internal static class BrowserProtocol
 {
     public const string HostName = "com.quatevan.mirage";
-    public const string ExtensionId = "EXTENSION_ID_PLACEHOLDER";
+    public const string ExtensionId = "lahpklpdlmapblhpdojfeflechomjbpf";
     public const string Origin = "chrome-extension://" + ExtensionId + "/";
     public const int MaximumElements = 16;
     public const int MaximumMessageBytes = 16 * 1024;

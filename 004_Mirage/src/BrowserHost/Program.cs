@@ -17,7 +17,7 @@ internal static class Program
     private static int Main(string[] args)
     {
         // Refuses to run unless the first argument is exactly the expected extension origin.
-        if (args.Length == 0 || args[0] != "chrome-extension://your-extension-id/")
+        if (args.Length == 0 || args[0] != Mirage.Browser.BrowserProtocol.Origin)
             return 2;
         // If one request has been in progress for more than 2.5 s, the whole host exits with code
         // 3. The check runs every 250 ms.
