@@ -10,8 +10,6 @@ using System.Threading;
 using System.Threading.Tasks;
 
 using Mirage.Core.Crash;
-using Mirage.Core.Identity;
-using Mirage.Launcher.Security;
 using Microsoft.Win32;
 
 namespace Mirage.Launcher.Services;
@@ -474,7 +472,7 @@ public static class CrashReporter
 
             // Each of these codes must yield no report. test: true keeps these runs from saving
             // pending files, retrying or querying the event log.
-            foreach (var normal in new uint[] { 0, 1, 0xD00000EDu, 0xE9CC0001u, 0xFFFFFFFFu })
+            foreach (var normal in new uint[] { 0, 1, 0xD0D0DEADu, 0xEAC00001u, 0xFFFFFFFFu })
                 lines.Add($"exit {CrashReport.FormatExit(normal)}: " + (OnGameExited(cfg, normal, TimeSpan.FromSeconds(5), 0, 0, null, test: true, silent: true) is null ? "no report (correct)" : "REPORTED (wrong)"));
 
             // This code must take the crash path and reach the server, so no id means the send

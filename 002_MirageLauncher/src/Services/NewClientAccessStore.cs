@@ -31,7 +31,7 @@ namespace Mirage.Launcher.Services
             }
         }
 
-        public static bool Allowed(string account) => List.Allowed(account);
+        public static bool Allowed(string? account) => List.Allowed(account);
 
         public static void Record(string account, bool allowed)
         {

@@ -15,7 +15,7 @@ namespace Mirage.Launcher.Services
             "new-client-gpu.txt");
 
         /// <summary>
-        /// Judges the last 200 non-empty log lines. A Dead verdict writes the marker with a UTC
+        /// Judges the last 200 non-empty log lines. A RendererFailed verdict writes the marker with a UTC
         /// timestamp. Otherwise the marker is removed only when a renderer-up line appears, so an
         /// inconclusive run keeps an earlier failure flag.
         /// </summary>

@@ -10,4 +10,4 @@ public sealed record PatchProgress(
     long BytesDone,
     long BytesTotal,
     double BytesPerSecond,
-    string CurrentFile);
+    string CurrentFile = "");
