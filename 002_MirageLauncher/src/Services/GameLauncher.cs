@@ -234,6 +234,9 @@ public static class GameLauncher
     // drops back to zero.
     private static int _gamesRunning;
 
+    /// <summary>Games whose wait may still be inside the native core.</summary>
+    internal static int GamesWaiting => Volatile.Read(ref _gamesRunning);
+
     /// <summary>
     /// Launches the client through the native StartPlain export. The wait and the post-exit
     /// checks run on a background thread, the same pattern StartAsync uses.

@@ -20,7 +20,7 @@ public sealed class LauncherConfig
     public string ClientDirectory { get; init; } = AppContext.BaseDirectory;
     public string GameExecutable { get; init; } = BuiltIn.GameExecutable;
     public string GameArguments { get; init; } = BuiltIn.GameArguments;
-    public int[] GatePorts { get; init; } = BuiltIn.GatePorts;
+    public IReadOnlyList<int> GatePorts { get; init; } = BuiltIn.GatePorts;
     public string[] ApiCertificatePins { get; init; } = BuiltIn.ApiCertificatePins;
     public string[] ManifestPublicKeyPems { get; init; } = BuiltIn.ManifestPublicKeyPems;
     public bool CloseOnLaunch { get; init; }
@@ -61,7 +61,7 @@ public sealed class LauncherConfig
             return "apiBaseUrl and patchBaseUrl must be https addresses.";
         if (ManifestPublicKeyPems.Length == 0)
             return "manifestPublicKeyPems is empty, so no update could be trusted.";
-        if (GatePorts.Length == 0 || GatePorts.Any(p => p is < 1 or > 65535))
+        if (GatePorts.Count == 0 || GatePorts.Any(p => p is < 1 or > 65535))
             return "gatePorts must list ports between 1 and 65535.";
         if (string.IsNullOrWhiteSpace(ServerName) || ServerName.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
             return "serverName must be usable as a file name.";
