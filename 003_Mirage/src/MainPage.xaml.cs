@@ -369,7 +369,7 @@ public sealed partial class MainPage : Page, IDisposable
             if ((_preferences.AutoCoverPasswords || HasBrowserConnection) && !_paused)
             {
                 const string message = "Wechsle innerhalb von acht Sekunden zu Chrome oder Edge. Abgedeckte Browser-Bereiche blinken zweimal auf.";
-                SettingsPanel.ShowMessage("Zum Browser wechseln", message);
+                SettingsPanel.ShowMessage("Zum Browser wechseln", message, InfoBarSeverity.Informational);
                 if (SettingsPanel.Visibility != Visibility.Visible)
                     ShowNotice("Zum Browser wechseln", message, InfoBarSeverity.Informational);
             }

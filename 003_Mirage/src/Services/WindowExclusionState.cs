@@ -1,7 +1,5 @@
 using System.Timers;
 using Microsoft.UI.Xaml;
-using Mirage.Models;
-using Monitor = Mirage.Models.Monitor;
 
 namespace Mirage.Services;
 
