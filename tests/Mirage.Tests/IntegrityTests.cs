@@ -17,13 +17,7 @@ public sealed class IntegrityTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    private PatchFile Put(string path, string content)
-    {
-        var full = SafePath.Combine(_dir, path);
-        Directory.CreateDirectory(Path.GetDirectoryName(full)!);
-        File.WriteAllText(full, content);
-        return new PatchFile { Path = path, Size = content.Length, Sha256 = Hashing.Sha256Hex(Encoding.UTF8.GetBytes(content)) };
-    }
+    private PatchFile Put(string path, string content) => TestFiles.Put(_dir, path, content);
 
     private PatchManifest Client() => new()
     {

@@ -54,6 +54,7 @@ public sealed class LauncherCoreTests : IDisposable
         Assert.Equal("1.10", SlicePass.Trust(bytes, ManifestSigner.Sign(bytes, priv), [pub], "1.9").Version);
         Assert.Throws<SecurityException>(() => SlicePass.Trust(bytes, ManifestSigner.Sign(bytes, otherPriv), [pub], null));
         Assert.Throws<SecurityException>(() => SlicePass.Trust(bytes, ManifestSigner.Sign(bytes, priv), [pub], "1.11"));
+        Assert.Throws<SecurityException>(() => SlicePass.CheckEntries(m, allowServerObjects: false));
 
         var store = new SlicePass.VersionStore(Path.Combine(_dir, "state", "v.txt"));
         Assert.Null(store.Read());

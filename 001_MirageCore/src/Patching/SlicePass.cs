@@ -71,16 +71,28 @@ public static class SlicePass
         if (!ManifestSigner.Verify(bytes, signature, trustedKeys))
             throw new SecurityException("The new client's manifest failed signature verification. Nothing was changed.");
         var manifest = PatchManifest.FromBytes(bytes);
+        CheckEntries(manifest, allowServerObjects: true);
+        if (lastVersion is not null && IsOlder(manifest.Version, lastVersion))
+            throw new SecurityException($"The new client's manifest {manifest.Version} is older than {lastVersion}.");
+        return manifest;
+    }
+
+    /// <summary>
+    /// Refuses an entry with an unsafe path or a malformed hash or size, and one naming a server
+    /// object unless <paramref name="allowServerObjects"/> (only the new client's manifest may).
+    /// </summary>
+    public static void CheckEntries(PatchManifest manifest, bool allowServerObjects)
+    {
         foreach (var file in manifest.Files)
         {
             if (!SafePath.IsValidRelative(file.Path))
                 throw new SecurityException($"Manifest contains an unsafe path: {file.Path}");
+            // 64 is the hex length of a SHA-256 digest, 32 bytes at two characters each.
             if (file.Sha256.Length != 64 || file.Size < 0)
                 throw new InvalidDataException($"Manifest entry is malformed: {file.Path}");
+            if (file.Url != null && !allowServerObjects)
+                throw new SecurityException($"Manifest entry names a server object, which only the new client's manifest may: {file.Path}");
         }
-        if (lastVersion is not null && IsOlder(manifest.Version, lastVersion))
-            throw new SecurityException($"The new client's manifest {manifest.Version} is older than {lastVersion}.");
-        return manifest;
     }
 
     private static bool IsOlder(string version, string last) =>

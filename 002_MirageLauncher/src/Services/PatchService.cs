@@ -274,17 +274,7 @@ public sealed partial class PatchService : IDisposable
             throw new SecurityException("The update manifest failed signature verification. Nothing was changed.");
 
         var manifest = PatchManifest.FromBytes(bytes);
-
-        foreach (var file in manifest.Files)
-        {
-            if (!SafePath.IsValidRelative(file.Path))
-                throw new SecurityException($"Manifest contains an unsafe path: {file.Path}");
-            // 64 is the hex length of a SHA-256 digest, 32 bytes at two characters each.
-            if (file.Sha256.Length != 64 || file.Size < 0)
-                throw new InvalidDataException($"Manifest entry is malformed: {file.Path}");
-            if (file.Url != null)
-                throw new SecurityException($"Manifest entry names a server object, which only the new client's manifest may: {file.Path}");
-        }
+        SlicePass.CheckEntries(manifest, allowServerObjects: false);
 
         return manifest;
     }
