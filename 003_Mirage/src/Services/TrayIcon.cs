@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using Native = Mirage.Core.OverlayNative;
 
 namespace Mirage.Services;
 
@@ -15,20 +16,6 @@ internal sealed class TrayIcon : IDisposable
     private const uint MfString = 0, MfGrayed = 0x1, MfSeparator = 0x800;
     private const uint TpmReturnCmd = 0x100, TpmRightButton = 0x2;
     private const int CmdOpen = 1, CmdSettings = 2, CmdPause = 3, CmdEmergency = 4, CmdExit = 5;
-
-    private delegate nint WindowProc(nint hwnd, uint message, nuint wParam, nint lParam);
-
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct WindowClass
-    {
-        public uint Size, Style;
-        public WindowProc Procedure;
-        public int ClassExtra, WindowExtra;
-        public nint Instance, Icon, Cursor, Background;
-        public string? MenuName;
-        public string ClassName;
-        public nint SmallIcon;
-    }
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     private struct NotifyIconData
@@ -52,17 +39,6 @@ internal sealed class TrayIcon : IDisposable
 
     [DllImport("shell32.dll", EntryPoint = "Shell_NotifyIconW", CharSet = CharSet.Unicode)]
     private static extern bool ShellNotifyIcon(uint message, ref NotifyIconData data);
-    [DllImport("user32.dll", EntryPoint = "RegisterClassExW", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern ushort RegisterClassEx(ref WindowClass windowClass);
-    [DllImport("user32.dll", EntryPoint = "UnregisterClassW", CharSet = CharSet.Unicode)]
-    private static extern bool UnregisterClass(string className, nint instance);
-    [DllImport("user32.dll", EntryPoint = "CreateWindowExW", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern nint CreateWindowEx(uint exStyle, string className, string name, uint style, int x, int y,
-        int width, int height, nint parent, nint menu, nint instance, nint param);
-    [DllImport("user32.dll")]
-    private static extern bool DestroyWindow(nint hwnd);
-    [DllImport("user32.dll", EntryPoint = "DefWindowProcW")]
-    private static extern nint DefWindowProc(nint hwnd, uint message, nuint wParam, nint lParam);
     [DllImport("user32.dll")]
     private static extern nint CreatePopupMenu();
     [DllImport("user32.dll", EntryPoint = "AppendMenuW", CharSet = CharSet.Unicode)]
@@ -83,11 +59,9 @@ internal sealed class TrayIcon : IDisposable
     private static extern nint LoadIcon(nint instance, nint name);
     [DllImport("user32.dll")]
     private static extern bool DestroyIcon(nint icon);
-    [DllImport("kernel32.dll", EntryPoint = "GetModuleHandleW", CharSet = CharSet.Unicode)]
-    private static extern nint GetModuleHandle(string? name);
 
     private readonly Action _open, _openSettings, _togglePause, _emergencyClear, _exit;
-    private readonly WindowProc _proc;
+    private readonly Native.WindowProc _proc;
     private readonly string _className = "Mirage.Tray." + Guid.NewGuid().ToString("N");
     private readonly uint _taskbarCreated = SingleInstance.RegisterWindowMessage("TaskbarCreated");
     private readonly nint _window;
@@ -100,11 +74,11 @@ internal sealed class TrayIcon : IDisposable
     {
         _open = open; _openSettings = openSettings; _togglePause = togglePause; _emergencyClear = emergencyClear; _exit = exit;
         _proc = WndProc;
-        var instance = GetModuleHandle(null);
-        var wc = new WindowClass { Size = (uint)Marshal.SizeOf<WindowClass>(), Procedure = _proc, Instance = instance, ClassName = _className };
+        var instance = Native.GetModuleHandle(null);
+        var wc = new Native.WindowClass { Size = (uint)Marshal.SizeOf<Native.WindowClass>(), Procedure = _proc, Instance = instance, ClassName = _className };
         // A hidden top-level window, not a message-only one: only top-level windows hear TaskbarCreated.
-        if (RegisterClassEx(ref wc) != 0)
-            _window = CreateWindowEx(0, _className, "Mirage Tray", 0, 0, 0, 0, 0, 0, 0, instance, 0);
+        if (Native.RegisterClassEx(ref wc) != 0)
+            _window = Native.CreateWindowEx(0, _className, "Mirage Tray", 0, 0, 0, 0, 0, 0, 0, instance, 0);
         _icon = LoadImage(0, Path.Combine(AppContext.BaseDirectory, "Assets", "Mirage.ico"), 1, 0, 0, 0x10 | 0x40);
         _ownsIcon = _icon != 0;
         if (_icon == 0) _icon = LoadIcon(0, 32512);
@@ -166,7 +140,7 @@ internal sealed class TrayIcon : IDisposable
             if (!IsAvailable) AvailabilityChanged?.Invoke();
             return 0;
         }
-        return DefWindowProc(hwnd, message, wParam, lParam);
+        return Native.DefWindowProc(hwnd, message, wParam, lParam);
     }
 
     private void ShowMenu(nint hwnd)
@@ -210,8 +184,8 @@ internal sealed class TrayIcon : IDisposable
             ShellNotifyIcon(NimDelete, ref data);
             IsAvailable = false;
         }
-        if (_window != 0) DestroyWindow(_window);
-        UnregisterClass(_className, GetModuleHandle(null));
+        if (_window != 0) Native.DestroyWindow(_window);
+        Native.UnregisterClass(_className, Native.GetModuleHandle(null));
         if (_ownsIcon) DestroyIcon(_icon);
     }
 }
