@@ -22,7 +22,6 @@ internal static class DisplayService
     }
 
     private const uint MonitorInfoPrimary = 1;
-    private static readonly nint DpiAwarenessContextPerMonitorAwareV2 = -4;
 
     [DllImport("user32.dll")]
     private static extern bool EnumDisplayMonitors(nint hdc, nint clip, MonitorEnumProc proc, nint data);
@@ -30,14 +29,11 @@ internal static class DisplayService
     [DllImport("user32.dll", EntryPoint = "GetMonitorInfoW", CharSet = CharSet.Unicode)]
     private static extern bool GetMonitorInfo(nint monitor, ref MonitorInfoEx info);
 
-    [DllImport("user32.dll")]
-    private static extern nint SetThreadDpiAwarenessContext(nint context);
-
     public static IReadOnlyList<DisplayInfo> GetDisplays()
     {
         var displays = new List<DisplayInfo>();
         // Per-monitor awareness for the call, so every monitor reports physical pixels.
-        var previous = SetThreadDpiAwarenessContext(DpiAwarenessContextPerMonitorAwareV2);
+        var previous = OverlayNative.SetThreadDpiAwarenessContext(OverlayNative.DpiAwarenessContextPerMonitorAwareV2);
         try
         {
             MonitorEnumProc proc = (nint monitor, nint hdc, ref Rect rect, nint data) =>
@@ -57,7 +53,7 @@ internal static class DisplayService
         }
         finally
         {
-            if (previous != 0) SetThreadDpiAwarenessContext(previous);
+            if (previous != 0) OverlayNative.SetThreadDpiAwarenessContext(previous);
         }
         // The primary display comes first, the rest from left to right.
         return displays.OrderByDescending(d => d.IsPrimary).ThenBy(d => d.Bounds.X).ThenBy(d => d.Bounds.Y).ToList();
