@@ -76,7 +76,8 @@ public static class LauncherGuard
         var lines = new List<string> { "extract: " + (ExtractedPath is not null ? "ok" : "missing"), "load: " + (_core != 0 ? "ok" : "failed") };
         foreach (var name in new[] { "Guard_Check", "Guard_HasPvpGame", "Guard_SelectGame", "Attest_Run", "Attest_Cancel",
                      "Housekeeping_Run", "GameLauncher_Start", "GameLauncher_StartPlain", "GameLauncher_WaitAndCleanup",
-                     "GameLauncher_GateHostFromArguments", "GameLauncher_OpenUrl" })
+                     "GameLauncher_GateHostFromArguments", "GameLauncher_OpenUrl", "OptionMco_Read", "OptionMco_Write",
+                     "OptionMco_ReadExtras", "OptionMco_WriteExtras", "OptionSoundMco_Read", "OptionSoundMco_Write" })
             lines.Add(name + ": " + (_core != 0 && NativeLibrary.TryGetExport(_core, name, out _) ? "ok" : "missing"));
         try
         {
