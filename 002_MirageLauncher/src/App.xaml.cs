@@ -109,9 +109,6 @@ public partial class App : Application
             return;
         }
 
-        // [SL-24] قرار المسار مرة واحدة عند البدء فقط
-        LinkRoute.Decide();
-
         // لو وُجد تحديث جاهز يُطبَّق ويُعاد التشغيل قبل أي شيء آخر
         if (SelfUpdate.ApplyIfStaged())
         {
@@ -139,6 +136,9 @@ public partial class App : Application
             Shutdown(1);
             return;
         }
+
+        // [SL-24] قرار المسار مرة واحدة عند البدء فقط، على عنوان الإعدادات
+        LinkRoute.Decide(cfg);
 
         // Fire-and-forget on the thread pool. Any fault it leaves unobserved is logged and marked
         // observed by the handler registered above, so it never brings the launcher down.

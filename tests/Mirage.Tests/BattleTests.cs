@@ -98,6 +98,8 @@ public sealed class BattleTests
         var snap = BattleLedger.Parse(text)!;
         Assert.False(snap.Dead);
         Assert.Equal(300UL, snap.Total);
+        // The HP beside that total is the one of the line still settling.
+        Assert.Equal(500u, snap.Hp);
         Assert.Equal(555, snap.MobId);
 
         // A late line of a higher HP is the same fight, not a new one.

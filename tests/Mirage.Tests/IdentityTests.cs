@@ -136,7 +136,7 @@ public sealed class IdentityTests
         var report = new CrashReport
         {
             ExitCode = CrashReport.FormatExit(0xC0000005), Mode = "pve", RunSeconds = -5,
-            HookLines = ["[BT-CRASH-NAMED] module=mirage-run-ab12.exe stack=a,b,c,d", @"C:\Users\Ahmed\game\x.dll", "", "bell\a"],
+            HookLines = ["[BT-CRASH-NAMED] module=mirage-run-ab12.exe stack=a,b,c,d", @"C:\Users\Ahmed Ali\game\x.dll", "", "bell\a"],
         };
         var back = CrashReport.FromJson(report.ToJson(pretty: true))!;
         Assert.Equal(["[BT-CRASH-NAMED] module=mirage-run-ab12.exe stack=a,b,c,d", @"C:\Users\<user>\game\x.dll", "bell"], back.HookLines);

@@ -84,16 +84,19 @@ public sealed class NetTests
 
     /// <summary>
     /// Stands in for the relay server, which is not in the repo: a WebSocket listener on
-    /// 127.0.0.1 that echoes what the launcher end sends and notes how the connection ended.
+    /// 127.0.0.1 that echoes what the launcher end sends and notes how the connection ended;
+    /// with closeFirst it closes the connection itself on the first message.
     /// </summary>
     private sealed class EchoRelay : IDisposable
     {
         private readonly HttpListener _listener = new();
+        private readonly bool _closeFirst;
         public readonly TaskCompletionSource<WebSocketMessageType> Ended = new();
         public Uri Address { get; }
 
-        public EchoRelay()
+        public EchoRelay(bool closeFirst = false)
         {
+            _closeFirst = closeFirst;
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
@@ -120,6 +123,13 @@ public sealed class NetTests
                         await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
                         return;
                     }
+                    if (_closeFirst)
+                    {
+                        // Completes only when the launcher end answers the Close.
+                        await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
+                        Ended.TrySetResult(WebSocketMessageType.Close);
+                        return;
+                    }
                     await ws.SendAsync(buf.AsMemory(0, got.Count), WebSocketMessageType.Binary, true, CancellationToken.None);
                 }
             }
@@ -144,6 +154,15 @@ public sealed class NetTests
 
         game.Close();
         Assert.Equal(WebSocketMessageType.Close, await relay.Ended.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+
+        // The relay closing first gets its Close answered, and the game's socket is closed.
+        using var closing = new EchoRelay(closeFirst: true);
+        using var link2 = LinkRelay.Start(closing.Address);
+        using var game2 = new TcpClient();
+        await game2.ConnectAsync(IPAddress.Loopback, link2.Port);
+        await game2.GetStream().WriteAsync("bye"u8.ToArray());
+        Assert.Equal(WebSocketMessageType.Close, await closing.Ended.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.Equal(0, await game2.GetStream().ReadAsync(back).AsTask().WaitAsync(TimeSpan.FromSeconds(10)));
     }
 
     [Fact]

@@ -760,7 +760,7 @@ public sealed class BattleLedger
 
             var sb = new StringBuilder();
             sb.Append(CultureInfo.InvariantCulture,
-                $"X {(t.Dead ? 1 : 0)} {t.Killer} {Ago(f.Start)} {(t.End is { } end ? Ago(end) : 0)} {t.Total} {t.Unattributed} {(t.Dead ? 0 : f.LastHp)} {f.MaxHp} {f.MobId}\n");
+                $"X {(t.Dead ? 1 : 0)} {t.Killer} {Ago(f.Start)} {(t.End is { } end ? Ago(end) : 0)} {t.Total} {t.Unattributed} {(t.Dead ? 0 : t.PrevHp ?? f.LastHp)} {f.MaxHp} {f.MobId}\n");
 
             // Names found now are also stored on the real parts, not only on the copies printed
             // below.

@@ -127,8 +127,8 @@ public sealed class CrashReport
     public static string Scrub(string? s)
     {
         if (string.IsNullOrEmpty(s)) return "";
-        // Only the folder name directly after Users is replaced; the drive and separators are kept
-        // by $1.
+        // Only the folder name directly after Users is replaced, spaces and all, up to the next
+        // separator; the drive and separators are kept by $1.
         string t = UserPath.Replace(s, "$1<user>");
         var sb = new StringBuilder(Math.Min(t.Length, MaxLineLength));
         foreach (char c in t)
@@ -168,7 +168,7 @@ public sealed class CrashReport
     static readonly JsonSerializerOptions JsonPretty = new JsonSerializerOptions(Json) { WriteIndented = true };
     static readonly System.Text.RegularExpressions.Regex UserPath =
         new System.Text.RegularExpressions.Regex(
-            @"(?i)([A-Z]:[\\/]+Users[\\/]+)[^\\/""'\s<>|:*?]+",
+            @"(?i)([A-Z]:[\\/]+Users[\\/]+)[^\\/""'<>|:*?\x00-\x1F]+",
             System.Text.RegularExpressions.RegexOptions.Compiled);
 
     public long RunSeconds { get; set; }

@@ -132,7 +132,7 @@ public sealed class LinkRelay : IDisposable
             finally
             {
                 // Tell the relay the carry is over.
-                try { if (ws.State == WebSocketState.Open) await ws.CloseOutputAsync(
+                try { if (ws.State is WebSocketState.Open or WebSocketState.CloseReceived) await ws.CloseOutputAsync(
                     WebSocketCloseStatus.NormalClosure, "", CancellationToken.None); }
                 catch (Exception) { }
                 // Closing the game socket tells the game the connection is gone.

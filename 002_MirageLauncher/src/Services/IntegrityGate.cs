@@ -13,7 +13,6 @@ public sealed class IntegrityGate(LauncherConfig cfg) : IDisposable
     public sealed record Verdict(bool MayPlay, bool NeedsRepair);
 
     private readonly SemaphoreSlim _one = new(1, 1);
-    private HttpClient? _http;
 
     /// <summary>An unreachable server refuses play too.</summary>
     public bool Blocking { get; init; }
@@ -84,7 +83,9 @@ public sealed class IntegrityGate(LauncherConfig cfg) : IDisposable
 
         // No native export: the managed module measures and attests the same files.
         IntegrityReport report;
-        var module = new IntegrityModule(_http ??= ApiClient.CreateHttpClient(cfg, TimeSpan.FromSeconds(20)));
+        // Made per call, so the check reaches the API base as it is now (the relay after a switch).
+        using var http = ApiClient.CreateHttpClient(cfg, TimeSpan.FromSeconds(20));
+        var module = new IntegrityModule(http);
         try { report = await module.InspectAsync(clientDirectory, manifest, ct, RuntimeHealth.AgeSeconds).ConfigureAwait(false); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
         {
@@ -101,7 +102,6 @@ public sealed class IntegrityGate(LauncherConfig cfg) : IDisposable
 
     public void Dispose()
     {
-        _http?.Dispose();
         _one.Dispose();
     }
 }

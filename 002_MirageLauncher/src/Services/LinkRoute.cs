@@ -104,7 +104,7 @@ public static class LinkRoute
     /// Chooses the route for a game about to start and brings the relay up when the choice
     /// needs it.
     /// </summary>
-    public static void ChooseForGame(string gateHost, IEnumerable<int> gatePorts)
+    public static void ChooseForGame(LauncherConfig cfg, string gateHost)
     {
         try
         {
@@ -116,7 +116,7 @@ public static class LinkRoute
                 _relay is not null,
                 api && game,
                 hintedThisPc,
-                () => DirectWorks() && GateWorks(gateHost, gatePorts.Take(2)));
+                () => DirectWorks(cfg) && GateWorks(gateHost, cfg.GatePorts.Take(2)));
 
             AppLog.Write("[LK-14] " + choice);
             // A relay already running is reused rather than started again.
@@ -219,7 +219,7 @@ public static class LinkRoute
     /// Re-decided on every launch: a decision carried over from the last one would keep steering
     /// traffic through a server that may have gone down in the meantime.
     /// </summary>
-    public static void Decide()
+    public static void Decide(LauncherConfig cfg)
     {
         try
         {
@@ -239,7 +239,7 @@ public static class LinkRoute
                 AppLog.Write("[LK-12]");
             }
 
-            if (DirectWorks())
+            if (DirectWorks(cfg))
                 AppLog.Write("[LK-04]");
             else if (ServerReady().Api)
                 Start("[LK-03]");
@@ -257,11 +257,11 @@ public static class LinkRoute
     }
 
     /// <summary>
-    /// True only when a complete TLS handshake to the API endpoint succeeded.
+    /// True only when a complete TLS handshake to the configured API endpoint succeeded.
     /// </summary>
-    private static bool DirectWorks()
+    private static bool DirectWorks(LauncherConfig cfg)
     {
-        var uri = new Uri("https://203.0.113.10:8443");
+        var uri = new Uri(cfg.ConfiguredApiBaseUrl);
         // One 6 s budget covers both the TCP connect and the TLS handshake.
         using var budget = new CancellationTokenSource(DirectBudget);
         try
@@ -270,7 +270,7 @@ public static class LinkRoute
             tcp.ConnectAsync(uri.Host, uri.Port, budget.Token).AsTask().GetAwaiter().GetResult();
             // The validator checks the certificate against the pinned API certificates. Disposing
             // the SslStream also closes the TCP stream.
-            using var ssl = new SslStream(tcp.GetStream(), false, CertificatePinning.CreateValidator(BuiltIn.ApiCertificatePins));
+            using var ssl = new SslStream(tcp.GetStream(), false, CertificatePinning.CreateValidator(cfg.ApiCertificatePins));
             ssl.AuthenticateAsClientAsync(new SslClientAuthenticationOptions { TargetHost = uri.Host }, budget.Token)
                .GetAwaiter().GetResult();
             return true;

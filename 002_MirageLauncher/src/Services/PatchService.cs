@@ -11,26 +11,20 @@ public sealed partial class PatchService : IDisposable
 {
     private readonly LauncherConfig _cfg;
     private readonly HttpClient _http;
-    private readonly Uri _patchBase;
+    private readonly Func<string> _patchBase;
     private readonly string _clientDir;
     private readonly SlicePass.VersionStore? _sliceVersions;
     private readonly IReadOnlyList<string> _trustedKeys;
-    private readonly bool _followRoute;
 
     /// <summary>
     /// Follows the configured patch URL, which is read again whenever it is used.
     /// </summary>
-    public PatchService(LauncherConfig cfg) : this(cfg, cfg.PatchBaseUrl, cfg.ClientDirectory, null)
+    public PatchService(LauncherConfig cfg) : this(cfg, () => cfg.PatchBaseUrl, cfg.ClientDirectory, null)
     {
-        // Set after the chained constructor, so PatchBase reads the configured URL on each use
-        // instead of the one captured at construction.
-        _followRoute = true;
     }
 
-    // Read again on each use while the configured route is followed.
-    private Uri PatchBase => _followRoute
-        ? new Uri(_cfg.PatchBaseUrl.TrimEnd('/') + "/")
-        : _patchBase;
+    // Read again on each use, so a relay started meanwhile is followed.
+    private Uri PatchBase => new(_patchBase().TrimEnd('/') + "/");
 
     /// Validators kept across attempts, keyed by path. The ETag belongs to one
     /// version of the server's file, the content hash to ours; a response that
@@ -42,7 +36,7 @@ public sealed partial class PatchService : IDisposable
 
     // One frozen game version's update: the manifest is verified against the
     // given trusted keys, and the files land in that version's directory.
-    public PatchService(LauncherConfig cfg, string baseUrl, string clientDirectory,
+    public PatchService(LauncherConfig cfg, Func<string> baseUrl, string clientDirectory,
         SlicePass.VersionStore? sliceVersions, IReadOnlyList<string>? trustedKeys = null)
     {
         _trustedKeys = trustedKeys ?? cfg.ManifestPublicKeyPems;
@@ -50,7 +44,7 @@ public sealed partial class PatchService : IDisposable
         // There is no overall client timeout. The manifest fetch and each read carry their own, so
         // a large file is limited by silence, not by how long it takes.
         _http = ApiClient.CreateHttpClient(cfg, Timeout.InfiniteTimeSpan);
-        _patchBase = new Uri(baseUrl.TrimEnd('/') + "/");
+        _patchBase = baseUrl;
         _clientDir = clientDirectory;
         _sliceVersions = sliceVersions;
     }

@@ -966,7 +966,7 @@ public sealed class MainViewModel : ObservableObject
         _newClientReady = false;
         // Created once and reused for later passes.
         _slicePatch ??= new PatchService(_cfg,
-            NewClient.SliceBaseUrl(_cfg), NewClient.Directory(_cfg), NewClient.Versions(), null);
+            () => NewClient.SliceBaseUrl(_cfg), NewClient.Directory(_cfg), NewClient.Versions(), null);
         State = PatchState.Connecting;
         StatusText = "جار تحديث العميل الجديد";
         AppLog.Write("[NC-01]");
@@ -1165,7 +1165,7 @@ public sealed class MainViewModel : ObservableObject
                 StatusText = "جار فحص الاتصال";
                 string gateHost = GameLauncher.GateHostFromArguments(_cfg.GameArguments);
                 // Route selection for the game gate applies only to the current client.
-                await Task.Run(() => LinkRoute.ChooseForGame(gateHost, _cfg.GatePorts), _cts.Token);
+                await Task.Run(() => LinkRoute.ChooseForGame(_cfg, gateHost), _cts.Token);
                 StatusText = "جار تشغيل اللعبة";
             }
             var verdict = await Task.Run(() => _integrity.CheckAsync(_cfg.ClientDirectory, _manifest, _cts.Token), _cts.Token);
