@@ -41,9 +41,12 @@
     chrome.runtime.sendMessage(request(), (reply) => {
       if (chrome.runtime.lastError || !reply) { schedule(); return; }
       if (reply.rate >= 5 && reply.rate <= 30) rate = reply.rate;
-      // Ein neuer Löschschlüssel heißt: in Mirage wurde alles entfernt.
-      if (clearToken !== null && reply.clearToken !== clearToken) chosen.length = 0;
-      clearToken = reply.clearToken;
+      // Ein neuer Löschschlüssel von Mirage heißt: dort wurde alles entfernt. Nur eine verbundene Antwort trägt
+      // Mirages Schlüssel; ohne Mirage bleibt die Auswahl.
+      if (reply.connected === true) {
+        if (clearToken !== null && reply.clearToken !== clearToken) chosen.length = 0;
+        clearToken = reply.clearToken;
+      }
       schedule();
     });
   }

@@ -2,12 +2,16 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 using Microsoft.UI.Dispatching;
+using Mirage.Browser;
+using Mirage.Core;
 
 namespace Mirage.Services;
 
 /// <summary>
 /// „Fenster ausblenden“: nimmt Fenster mit <c>SetWindowDisplayAffinity(WDA_EXCLUDEFROMCAPTURE)</c> aus Aufnahmen
 /// heraus, stellt sie beim Entfernen, bei Pause und beim Beenden wieder her und prüft ihren Zustand regelmäßig.
+/// Windows setzt die Affinität nur für Fenster des eigenen Prozesses; andere Fenster deckt stattdessen eine eigene
+/// Abdeckung (<see cref="OverlayManager"/>) ab, die der Prüfung jede Sekunde auf die Fenstergrenzen folgt.
 /// </summary>
 internal sealed class WindowExclusionService : IDisposable
 {
@@ -16,13 +20,21 @@ internal sealed class WindowExclusionService : IDisposable
     [DllImport("user32.dll", SetLastError = true)] private static extern bool SetWindowDisplayAffinity(nint hwnd, uint affinity);
     [DllImport("user32.dll", SetLastError = true)] private static extern bool GetWindowDisplayAffinity(nint hwnd, out uint affinity);
     [DllImport("user32.dll")] private static extern bool IsWindow(nint hwnd);
+    [DllImport("user32.dll")] private static extern bool IsWindowVisible(nint hwnd);
+    [DllImport("dwmapi.dll")] private static extern int DwmGetWindowAttribute(nint hwnd, int attribute, out OverlayNative.Rect value, int size);
+    private const int DwmwaExtendedFrameBounds = 9;
 
+    private readonly DispatcherQueue _dispatcher = DispatcherQueue.GetForCurrentThread();
     private readonly DispatcherQueueTimer _timer;
+    /// <summary>Abgedeckte Fenster; null, solange vom Fenster nichts auf dem Bildschirm liegt (etwa minimiert).</summary>
+    private readonly Dictionary<ExcludedWindowItem, Guid?> _covers = [];
+    private OverlayManager? _overlays;
     private bool _paused, _disposed;
+    private int _lastError;
 
     public WindowExclusionService()
     {
-        _timer = DispatcherQueue.GetForCurrentThread().CreateTimer();
+        _timer = _dispatcher.CreateTimer();
         _timer.Interval = TimeSpan.FromSeconds(1);
         _timer.Tick += (_, _) => Check();
         _timer.Start();
@@ -46,12 +58,12 @@ internal sealed class WindowExclusionService : IDisposable
         if (Windows.Any(w => w.Handle == target.Handle)) return Task.CompletedTask;
         Windows.Add(target);
         target.State = _paused ? WindowExclusionState.Paused : WindowExclusionState.Pending;
-        if (applyNow && !_paused && !Apply(target, WdaExcludeFromCapture, verify))
+        if (applyNow && !_paused && !Apply(target, verify))
         {
             target.State = WindowExclusionState.Failed;
             Refresh(target);
             Changed?.Invoke();
-            throw new InvalidOperationException($"„{target.Title}“ konnte nicht aus Aufnahmen ausgeblendet werden (Windows-Fehler {Marshal.GetLastWin32Error()}).");
+            throw new InvalidOperationException($"„{target.Title}“ konnte nicht aus Aufnahmen ausgeblendet werden (Windows-Fehler {_lastError}).");
         }
         if (target.State == WindowExclusionState.Pending && applyNow) target.State = WindowExclusionState.Active;
         Refresh(target);
@@ -88,7 +100,7 @@ internal sealed class WindowExclusionService : IDisposable
                 item.State = WindowExclusionState.Paused;
             }
             else
-                item.State = Apply(item, WdaExcludeFromCapture, true) ? WindowExclusionState.Active : WindowExclusionState.Failed;
+                item.State = Apply(item, true) ? WindowExclusionState.Active : WindowExclusionState.Failed;
             Refresh(item);
         }
         Changed?.Invoke();
@@ -102,10 +114,16 @@ internal sealed class WindowExclusionService : IDisposable
         {
             var state = item.State;
             if (!IsWindow(item.Handle)) state = WindowExclusionState.WindowClosed;
+            else if (item.State == WindowExclusionState.Active && _covers.TryGetValue(item, out var cover))
+            {
+                try { _covers[item] = Cover(cover, item.Handle); }
+                catch (Exception) { state = WindowExclusionState.Failed; }
+            }
             else if (item.State == WindowExclusionState.Active
                      && (!GetWindowDisplayAffinity(item.Handle, out uint affinity) || affinity != WdaExcludeFromCapture))
                 state = WindowExclusionState.ChangedExternally;
             if (state == item.State) continue;
+            Uncover(item);
             item.State = state;
             Refresh(item);
             changed = true;
@@ -115,13 +133,74 @@ internal sealed class WindowExclusionService : IDisposable
         if (changed) Changed?.Invoke();
     }
 
-    private static bool Apply(ExcludedWindowItem item, uint affinity, bool verify) =>
-        SetWindowDisplayAffinity(item.Handle, affinity)
-        && (!verify || GetWindowDisplayAffinity(item.Handle, out uint actual) && actual == affinity);
-
-    private static void Restore(ExcludedWindowItem item)
+    private bool Apply(ExcludedWindowItem item, bool verify)
     {
-        if (item.State is WindowExclusionState.Active or WindowExclusionState.ChangedExternally or WindowExclusionState.Pending
+        bool set = SetWindowDisplayAffinity(item.Handle, WdaExcludeFromCapture);
+        _lastError = Marshal.GetLastWin32Error();
+        if (set) return !verify || GetWindowDisplayAffinity(item.Handle, out uint actual) && actual == WdaExcludeFromCapture;
+        // Fenster anderer Programme: die Affinität wird verweigert, also deckt eine eigene Abdeckung sie ab.
+        try
+        {
+            _covers[item] = Cover(null, item.Handle);
+            return true;
+        }
+        catch (Exception) { return false; }
+    }
+
+    /// <summary>Legt die Abdeckung auf die sichtbaren Grenzen des Fensters oder nimmt sie weg, wenn nichts davon zu sehen ist.</summary>
+    private Guid? Cover(Guid? cover, nint hwnd)
+    {
+        ScreenRect? bounds = null;
+        using (new BrowserWindow.PixelScope())
+        {
+            if (IsWindowVisible(hwnd) && DwmGetWindowAttribute(hwnd, DwmwaExtendedFrameBounds, out var r, Marshal.SizeOf<OverlayNative.Rect>()) == 0)
+            {
+                var desktop = BrowserWindow.Desktop;
+                int left = Math.Max(r.Left, desktop.X), top = Math.Max(r.Top, desktop.Y);
+                int right = Math.Min(r.Right, desktop.Right), bottom = Math.Min(r.Bottom, desktop.Bottom);
+                if (right - left >= 4 && bottom - top >= 4) bounds = new ScreenRect(left, top, right - left, bottom - top);
+            }
+        }
+        if (bounds is not { } rect)
+        {
+            if (cover is { } gone) _overlays?.Remove(gone);
+            return null;
+        }
+        if (cover is not { } id) return Overlays().Add(rect);
+        Overlays().Update(id, rect);
+        return id;
+    }
+
+    private OverlayManager Overlays()
+    {
+        if (_overlays is not null) return _overlays;
+        _overlays = new OverlayManager(null);
+        // Ein Fehler der Abdeckungen trifft alle: sie werden weggenommen und die Fenster als nicht ausgeblendet gezeigt.
+        _overlays.Faulted += message => _dispatcher.TryEnqueue(() =>
+        {
+            if (_disposed || _covers.Count == 0) return;
+            foreach (var item in _covers.Keys.ToList())
+            {
+                Uncover(item);
+                item.State = WindowExclusionState.Failed;
+                Refresh(item);
+            }
+            Changed?.Invoke();
+            Faulted?.Invoke($"Die Abdeckung der Fenster wurde unterbrochen: {message}");
+        });
+        return _overlays;
+    }
+
+    private void Uncover(ExcludedWindowItem item)
+    {
+        if (_covers.Remove(item, out var cover) && cover is { } id)
+            try { _overlays?.Remove(id); } catch (Exception) { }
+    }
+
+    private void Restore(ExcludedWindowItem item)
+    {
+        if (_covers.ContainsKey(item)) Uncover(item);
+        else if (item.State is WindowExclusionState.Active or WindowExclusionState.ChangedExternally or WindowExclusionState.Pending
             && IsWindow(item.Handle))
             SetWindowDisplayAffinity(item.Handle, WdaNone);
         item.State = WindowExclusionState.Restored;
@@ -140,5 +219,7 @@ internal sealed class WindowExclusionService : IDisposable
         _disposed = true;
         _timer.Stop();
         foreach (var item in Windows) Restore(item);
+        _overlays?.Dispose();
+        _overlays = null;
     }
 }
