@@ -245,12 +245,20 @@ static BOOL write_bytes(const WCHAR *path, const void *buffer, DWORD size)
 
 typedef struct { Resolution Resolution; Extras Extras; } OptionFile;
 
+/* Reads Option.mco into option; where fresh is set, a missing or short file reads as zeros (for a write). */
+static BOOL read_option(const WCHAR *clientDirectory, WCHAR *path, OptionFile *option, BOOL fresh)
+{
+    if (!option_path(path, clientDirectory, L"Option.mco")) return FALSE;
+    if (read_bytes(path, option, sizeof *option)) return TRUE;
+    ZeroMemory(option, sizeof *option);
+    return fresh;
+}
+
 EXPORT BOOLEAN OptionMco_Read(const WCHAR *clientDirectory, Resolution *outResolution)
 {
     WCHAR path[MAX_PATH];
     OptionFile option;
-    if (!outResolution || !option_path(path, clientDirectory, L"Option.mco") || !read_bytes(path, &option, sizeof option))
-        return FALSE;
+    if (!outResolution || !read_option(clientDirectory, path, &option, FALSE)) return FALSE;
     *outResolution = option.Resolution;
     return TRUE;
 }
@@ -259,19 +267,17 @@ EXPORT BOOLEAN OptionMco_ReadExtras(const WCHAR *clientDirectory, Extras *outExt
 {
     WCHAR path[MAX_PATH];
     OptionFile option;
-    if (!outExtras || !option_path(path, clientDirectory, L"Option.mco") || !read_bytes(path, &option, sizeof option))
-        return FALSE;
+    if (!outExtras || !read_option(clientDirectory, path, &option, FALSE)) return FALSE;
     *outExtras = option.Extras;
     return TRUE;
 }
 
-/* Each write keeps the other part of the file; a new file starts from zeros. */
+/* Each write keeps the other part of the file. */
 EXPORT BOOLEAN OptionMco_Write(const WCHAR *clientDirectory, short width, short height)
 {
     WCHAR path[MAX_PATH];
     OptionFile option;
-    if (!option_path(path, clientDirectory, L"Option.mco")) return FALSE;
-    if (!read_bytes(path, &option, sizeof option)) ZeroMemory(&option, sizeof option);
+    if (!read_option(clientDirectory, path, &option, TRUE)) return FALSE;
     option.Resolution.Width = width;
     option.Resolution.Height = height;
     return write_bytes(path, &option, sizeof option);
@@ -281,8 +287,7 @@ EXPORT BOOLEAN OptionMco_WriteExtras(const WCHAR *clientDirectory, const Extras 
 {
     WCHAR path[MAX_PATH];
     OptionFile option;
-    if (!extras || !option_path(path, clientDirectory, L"Option.mco")) return FALSE;
-    if (!read_bytes(path, &option, sizeof option)) ZeroMemory(&option, sizeof option);
+    if (!extras || !read_option(clientDirectory, path, &option, TRUE)) return FALSE;
     option.Extras = *extras;
     return write_bytes(path, &option, sizeof option);
 }
