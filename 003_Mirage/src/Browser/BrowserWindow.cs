@@ -135,6 +135,19 @@ internal readonly record struct BrowserWindow(
         GetSystemMetrics(78),
         GetSystemMetrics(79));
 
+    /// <summary>
+    /// The part of the rectangle (left, top, right, bottom) that lies on the desktop; null when
+    /// less than 4 px of it is left in either direction.
+    /// </summary>
+    public static ScreenRect? OnDesktop(ScreenRect desktop, int left, int top, int right, int bottom)
+    {
+        left = Math.Max(left, desktop.X);
+        top = Math.Max(top, desktop.Y);
+        right = Math.Min(right, desktop.Right);
+        bottom = Math.Min(bottom, desktop.Bottom);
+        return right - left >= 4 && bottom - top >= 4 ? new ScreenRect(left, top, right - left, bottom - top) : null;
+    }
+
     [DllImport("dwmapi.dll", EntryPoint = "DwmGetWindowAttribute")]
     private static extern int DwmGetWindowAttribute(
         IntPtr window,

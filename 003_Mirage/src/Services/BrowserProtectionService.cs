@@ -236,14 +236,10 @@ internal sealed class BrowserProtectionService : IDisposable
                     // fault path.
                     var x = checked(r.X - _frame.Client.X + active.Client.X);
                     var y = checked(r.Y - _frame.Client.Y + active.Client.Y);
-                    var left = Math.Max(x, desktop.X);
-                    var top = Math.Max(y, desktop.Y);
-                    var right = Math.Min(checked(x + r.Width), desktop.Right);
-                    var bottom = Math.Min(checked(y + r.Height), desktop.Bottom);
                     // After clipping to the desktop, pieces smaller than 4 px in either direction
                     // are dropped.
-                    if (right - left >= 4 && bottom - top >= 4)
-                        mapped.Add(new ScreenRect(left, top, right - left, bottom - top));
+                    if (BrowserWindow.OnDesktop(desktop, x, y, checked(x + r.Width), checked(y + r.Height)) is { } piece)
+                        mapped.Add(piece);
                 }
                 SetRects(mapped.ToArray());
                 // A pending preview from Reveal is consumed the first time overlays appear within

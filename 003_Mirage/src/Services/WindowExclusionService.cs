@@ -154,12 +154,7 @@ internal sealed class WindowExclusionService : IDisposable
         using (new BrowserWindow.PixelScope())
         {
             if (IsWindowVisible(hwnd) && DwmGetWindowAttribute(hwnd, DwmwaExtendedFrameBounds, out var r, Marshal.SizeOf<OverlayNative.Rect>()) == 0)
-            {
-                var desktop = BrowserWindow.Desktop;
-                int left = Math.Max(r.Left, desktop.X), top = Math.Max(r.Top, desktop.Y);
-                int right = Math.Min(r.Right, desktop.Right), bottom = Math.Min(r.Bottom, desktop.Bottom);
-                if (right - left >= 4 && bottom - top >= 4) bounds = new ScreenRect(left, top, right - left, bottom - top);
-            }
+                bounds = BrowserWindow.OnDesktop(BrowserWindow.Desktop, r.Left, r.Top, r.Right, r.Bottom);
         }
         if (bounds is not { } rect)
         {
