@@ -17,9 +17,6 @@ internal sealed class WindowExclusionService : IDisposable
 {
     private const uint WdaNone = 0x00, WdaExcludeFromCapture = 0x11;
 
-    [DllImport("user32.dll", SetLastError = true)] private static extern bool SetWindowDisplayAffinity(nint hwnd, uint affinity);
-    [DllImport("user32.dll", SetLastError = true)] private static extern bool GetWindowDisplayAffinity(nint hwnd, out uint affinity);
-    [DllImport("user32.dll")] private static extern bool IsWindow(nint hwnd);
     [DllImport("user32.dll")] private static extern bool IsWindowVisible(nint hwnd);
     [DllImport("dwmapi.dll")] private static extern int DwmGetWindowAttribute(nint hwnd, int attribute, out OverlayNative.Rect value, int size);
     private const int DwmwaExtendedFrameBounds = 9;
@@ -113,14 +110,14 @@ internal sealed class WindowExclusionService : IDisposable
         foreach (var item in Windows.ToList())
         {
             var state = item.State;
-            if (!IsWindow(item.Handle)) state = WindowExclusionState.WindowClosed;
+            if (!OverlayNative.IsWindow(item.Handle)) state = WindowExclusionState.WindowClosed;
             else if (item.State == WindowExclusionState.Active && _covers.TryGetValue(item, out var cover))
             {
                 try { _covers[item] = Cover(cover, item.Handle); }
                 catch (Exception) { state = WindowExclusionState.Failed; }
             }
             else if (item.State == WindowExclusionState.Active
-                     && (!GetWindowDisplayAffinity(item.Handle, out uint affinity) || affinity != WdaExcludeFromCapture))
+                     && (!OverlayNative.GetWindowDisplayAffinity(item.Handle, out uint affinity) || affinity != WdaExcludeFromCapture))
                 state = WindowExclusionState.ChangedExternally;
             if (state == item.State) continue;
             Uncover(item);
@@ -135,9 +132,9 @@ internal sealed class WindowExclusionService : IDisposable
 
     private bool Apply(ExcludedWindowItem item, bool verify)
     {
-        bool set = SetWindowDisplayAffinity(item.Handle, WdaExcludeFromCapture);
+        bool set = OverlayNative.SetWindowDisplayAffinity(item.Handle, WdaExcludeFromCapture);
         _lastError = Marshal.GetLastWin32Error();
-        if (set) return !verify || GetWindowDisplayAffinity(item.Handle, out uint actual) && actual == WdaExcludeFromCapture;
+        if (set) return !verify || OverlayNative.GetWindowDisplayAffinity(item.Handle, out uint actual) && actual == WdaExcludeFromCapture;
         // Fenster anderer Programme: die Affinität wird verweigert, also deckt eine eigene Abdeckung sie ab.
         try
         {
@@ -196,8 +193,8 @@ internal sealed class WindowExclusionService : IDisposable
     {
         if (_covers.ContainsKey(item)) Uncover(item);
         else if (item.State is WindowExclusionState.Active or WindowExclusionState.ChangedExternally or WindowExclusionState.Pending
-            && IsWindow(item.Handle))
-            SetWindowDisplayAffinity(item.Handle, WdaNone);
+            && OverlayNative.IsWindow(item.Handle))
+            OverlayNative.SetWindowDisplayAffinity(item.Handle, WdaNone);
         item.State = WindowExclusionState.Restored;
     }
 
