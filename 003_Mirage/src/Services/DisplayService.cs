@@ -6,17 +6,14 @@ namespace Mirage.Services;
 /// <summary>Liest die angeschlossenen Bildschirme in physischen Pixeln.</summary>
 internal static class DisplayService
 {
-    private delegate bool MonitorEnumProc(nint monitor, nint hdc, ref Rect rect, nint data);
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct Rect { public int Left, Top, Right, Bottom; }
+    private delegate bool MonitorEnumProc(nint monitor, nint hdc, ref OverlayNative.Rect rect, nint data);
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     private struct MonitorInfoEx
     {
         public uint Size;
-        public Rect Monitor;
-        public Rect Work;
+        public OverlayNative.Rect Monitor;
+        public OverlayNative.Rect Work;
         public uint Flags;
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string Device;
     }
@@ -36,7 +33,7 @@ internal static class DisplayService
         var previous = OverlayNative.SetThreadDpiAwarenessContext(OverlayNative.DpiAwarenessContextPerMonitorAwareV2);
         try
         {
-            MonitorEnumProc proc = (nint monitor, nint hdc, ref Rect rect, nint data) =>
+            MonitorEnumProc proc = (nint monitor, nint hdc, ref OverlayNative.Rect rect, nint data) =>
             {
                 var info = new MonitorInfoEx { Size = (uint)Marshal.SizeOf<MonitorInfoEx>() };
                 if (GetMonitorInfo(monitor, ref info))
