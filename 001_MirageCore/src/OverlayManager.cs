@@ -794,8 +794,10 @@ public sealed class OverlayManager : IDisposable
         }
         if (_classRegistered)
         {
-            // The class can be unregistered only after all its windows are destroyed.
-            OverlayNative.UnregisterClass(_className, OverlayNative.GetModuleHandle(null));
+            // The class can be unregistered only after all its windows are destroyed. Windows
+            // deletes the class background brush with the class, so _keyBrush is not deleted again.
+            if (OverlayNative.UnregisterClass(_className, OverlayNative.GetModuleHandle(null)))
+                _keyBrush = 0;
             _classRegistered = false;
         }
         if (_brush != 0)

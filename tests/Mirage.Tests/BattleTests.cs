@@ -30,6 +30,16 @@ public sealed class BattleTests
         return Message(0x2448, b);
     }
 
+    private static byte[] Target(uint hp, ushort order)
+    {
+        var target = new byte[30];
+        BinaryPrimitives.WriteUInt16LittleEndian(target.AsSpan(1), 100);
+        BinaryPrimitives.WriteUInt32LittleEndian(target.AsSpan(3), hp);
+        BinaryPrimitives.WriteUInt32LittleEndian(target.AsSpan(7), 1000);
+        BinaryPrimitives.WriteUInt16LittleEndian(target.AsSpan(28), order);
+        return Message(0x2402, target);
+    }
+
     private static byte[] Stream(bool withTargetInfo, params byte[][] hits)
     {
         var own = new byte[24];
@@ -38,18 +48,13 @@ public sealed class BattleTests
         BinaryPrimitives.WriteUInt16LittleEndian(player, 2);
         Name("Ally").CopyTo(player, 2);
         player[32] = 3;
-        var target = new byte[30];
-        BinaryPrimitives.WriteUInt16LittleEndian(target.AsSpan(1), 100);
-        BinaryPrimitives.WriteUInt32LittleEndian(target.AsSpan(3), 1000);
-        BinaryPrimitives.WriteUInt32LittleEndian(target.AsSpan(7), 1000);
-        BinaryPrimitives.WriteUInt16LittleEndian(target.AsSpan(28), 1);
         var parts = new List<byte[]>
         {
             Message(0x1038, own), Message(0x1802, 1, 0), Message(0x1C06, player), Message(0x1C08, 100, 0, 0, 0x2B, 0x02),
         };
         // The player message is longer than 255 bytes with its opcode: use the escaped length.
         parts[2] = [0, .. BitConverter.GetBytes((ushort)(2 + player.Length)), 0x06, 0x1C, .. player];
-        if (withTargetInfo) parts.Add(Message(0x2402, target));
+        if (withTargetInfo) parts.Add(Target(1000, 1));
         parts.AddRange(hits);
         return parts.SelectMany(p => p).ToArray();
     }
@@ -87,6 +92,32 @@ public sealed class BattleTests
         Assert.Equal(new[] { ("Me", 800UL), ("Ally", 200UL) },
             record.Players.Select(p => (Encoding.ASCII.GetString(p.Name), p.Dmg)));
         Assert.Contains("fights=1", ledger.Status());
+    }
+
+    [Fact]
+    public void EachHitIsCountedOnceWhateverTheLineOrder()
+    {
+        // A kill line ahead of the hit whose order its slot takes; a repeat of a hit that took an
+        // HP point's place, arriving once that hit has settled.
+        var arrivals = new[]
+        {
+            new[] { Stream(true, Hit(1, 100, 300, 700, 2), Hit(1, 100, 500, 0, 4), Hit(2, 100, 200, 500, 3)), Kill },
+            new[] { Stream(true, Hit(1, 100, 300, 700, 2), Target(500, 3), Hit(2, 100, 200, 500, 3)), null!,
+                Hit(1, 100, 500, 0, 4), Hit(2, 100, 200, 500, 3), Kill },
+        };
+        foreach (var lines in arrivals)
+        {
+            var (_, reader, ended, records) = Open();
+            foreach (var line in lines)
+                if (line is null) _now += BattleLedger.Settle;
+                else reader.Feed(line);
+
+            Assert.Single(ended);
+            var record = Assert.Single(records);
+            Assert.Equal(1000UL, record.Total);
+            Assert.Equal(new[] { ("Me", 800UL), ("Ally", 200UL) },
+                record.Players.Select(p => (Encoding.ASCII.GetString(p.Name), p.Dmg)));
+        }
     }
 
     [Fact]

@@ -212,6 +212,13 @@ public sealed class BattleLedger
             return f.Final.Dead ? EndLine(z, f) : null;
         }
 
+        // A hit can carry the order that a held-back kill was placed at; the kill moves past every
+        // pending order, so it is still applied last and the hit takes the slot.
+        if (f.KillU == u && f.Pending.Remove(u, out var heldKill))
+        {
+            f.KillU = Math.Max(u, f.Pending.Count > 0 ? f.Pending.Keys.Max() : u) + 1;
+            f.Pending[f.KillU.Value] = heldKill;
+        }
         // The same order number can arrive first as an HP point and then as a hit; the hit
         // replaces the point, and a second hit merges with the first.
         if (f.Pending.TryGetValue(u, out var have))
@@ -220,6 +227,8 @@ public sealed class BattleLedger
             {
                 have.IsPoint = false;
                 have.Ev = e;
+                // The repeat check below is not reached, so the order is marked seen here.
+                obj.FirstTime(u);
             }
             else
             {

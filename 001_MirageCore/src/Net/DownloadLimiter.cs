@@ -84,11 +84,12 @@ public sealed partial class DownloadLimiter
             retryAfter = TimeSpan.FromHours(1);
             // Find the oldest start whose expiry leaves room. With a cap of 10, queued (t0, 4) and
             // (t1, 5) and a request of 3, freeing 4 gives 5 + 3 = 8, so the retry is at t0 plus
-            // one hour. If no expiry leaves room, the wait stays one hour.
+            // one hour. A request over the cap passes alone, so its retry is at the last start's
+            // expiry.
             foreach (var (when, dl) in e.Started) // oldest first
             {
                 freed += dl;
-                if (e.Sum - freed + bytes <= MaxBytesPerHour)
+                if (e.Sum - freed + bytes <= MaxBytesPerHour || freed == e.Sum)
                 {
                     retryAfter = when.AddHours(1) - now;
                     break;
