@@ -13,6 +13,15 @@ public sealed class LauncherCoreTests : IDisposable
     public void Dispose() => Directory.Delete(_dir, true);
 
     [Fact]
+    public void LoggedExceptionKeepsItsTypeAndMessage()
+    {
+        Mirage.Launcher.Services.AppLog.Write("[T-01]", new InvalidOperationException("no route\nto host"));
+
+        var line = File.ReadLines(Mirage.Launcher.Services.AppLog.Path).Last();
+        Assert.EndsWith("[T-01] System.InvalidOperationException: no route to host", line);
+    }
+
+    [Fact]
     public void AccessListRecordsChangesAndRoundTrips()
     {
         var list = NewClientAccess.AccessList.FromText(null);

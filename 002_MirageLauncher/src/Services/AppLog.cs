@@ -47,7 +47,7 @@ public static class AppLog
         }
     }
 
-    public static void Write(string context, Exception ex) => Write(context);
+    public static void Write(string context, Exception ex) => Write($"{context} {ex}");
 
     /// <summary>
     /// Each entry stays on one line, so trimming by line never splits an entry.

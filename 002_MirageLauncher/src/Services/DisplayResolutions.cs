@@ -9,7 +9,7 @@ namespace Mirage.Launcher.Services;
 /// </summary>
 public static class DisplayResolutions
 {
-    /// <summary>يعرض الوضعيات المدعومة فعلاً (فلا يبقى عرض مضغوط ويُترك عرض كامل).</summary>
+    /// <summary>يعرض كل وضعيات برنامج التشغيل، ومنها ما لا تقبله الشاشة، فلا يُستعمل في القائمة.</summary>
     private const uint EDS_RAWMODE = 0x00000002;
     /// <summary>
     /// Mode index -1 asks for the active mode instead of an entry from the list.
@@ -114,8 +114,9 @@ public static class DisplayResolutions
         var raw = NewMode();
         for (int i = 0; i < MaxModesToScan; i++)
         {
-            // This pass repeats the scan with EDS_RAWMODE, and sizes already seen are skipped.
-            if (EnumDisplaySettingsEx(deviceName, i, ref raw, EDS_RAWMODE) == 0)
+            // This pass repeats the scan without EDS_RAWMODE, which would add driver modes the
+            // monitor cannot show; sizes already seen are skipped.
+            if (EnumDisplaySettingsEx(deviceName, i, ref raw, 0) == 0)
                 break;
             Add(raw.dmPelsWidth, raw.dmPelsHeight);
         }

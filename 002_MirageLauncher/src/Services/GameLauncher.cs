@@ -194,7 +194,7 @@ public static class GameLauncher
                     CrashReporter.RemoveHookLog(cfg.ClientDirectory);
                 }
             }
-        }, ct);
+        });
 
         return new Launch(waitTask, tokenFeed);
     }
@@ -304,7 +304,7 @@ public static class GameLauncher
                 // StartAsync's wait, when it is the one that brings the count to zero.
                 Interlocked.Decrement(ref _gamesRunning);
             }
-        }, ct);
+        });
 
         return new Launch(waitTask, tokenFeed);
     }

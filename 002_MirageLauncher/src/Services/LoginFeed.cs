@@ -129,7 +129,10 @@ internal sealed class LoginFeed : IDisposable
         var reg = ThreadPool.RegisterWaitForSingleObject(handle,
             (_, timedOut) => tcs.TrySetResult(!timedOut), null, Timeout.Infinite, executeOnlyOnce: true);
         // Cancellation completes the wait with false, which ends the loop.
-        ct.Register(() => { reg.Unregister(null); tcs.TrySetResult(false); });
+        var cancel = ct.Register(() => { reg.Unregister(null); tcs.TrySetResult(false); });
+        // Once the wait ends either way, both registrations are dropped, so the signals of a long
+        // game don't pile them up on the feed's token.
+        _ = tcs.Task.ContinueWith(_ => { cancel.Unregister(); reg.Unregister(null); }, TaskScheduler.Default);
         return tcs.Task;
     }
 
