@@ -319,7 +319,14 @@ public sealed partial class MainPage : Page, IDisposable
         {
             Notice.IsOpen = false;
             if (!_preferences.AutoCoverPasswords && _windowExclusions?.HasWindows != true)
+            {
+                // The overlays and the services drop the pause too, so a zone or window added next
+                // is covered. The manager holds no zone now, and Clear also ends its pause.
                 _paused = false;
+                _overlays?.Clear();
+                _windowExclusions?.SetPaused(false);
+                ConfigurePasswordProtection();
+            }
         }
         UpdateState();
         SaveSession(true);
