@@ -78,7 +78,7 @@ internal static class Program
                 if (request.Type == "open")
                 {
                     string path = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "Mirage.exe"));
-                    if (File.Exists(path)) Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
+                    if (File.Exists(path)) Process.Start(new ProcessStartInfo(path) { UseShellExecute = true })?.Dispose();
                 }
                 // Every request, including "open" and invalid ones, is still answered with a reply
                 // from the pipe. Non-snapshot or invalid requests send an empty frame.
