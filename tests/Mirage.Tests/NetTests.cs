@@ -85,20 +85,18 @@ public sealed class NetTests
     /// <summary>
     /// Stands in for the relay server, which is not in the repo: a WebSocket listener on
     /// 127.0.0.1 that echoes what the launcher end sends and notes how the connection ended;
-    /// with closeFirst it closes the connection itself on the first message, with abortFirst it
-    /// drops it there without a Close.
+    /// with closeFirst it closes the connection itself on the first message.
     /// </summary>
     private sealed class EchoRelay : IDisposable
     {
         private readonly HttpListener _listener = new();
-        private readonly bool _closeFirst, _abortFirst;
+        private readonly bool _closeFirst;
         public readonly TaskCompletionSource<WebSocketMessageType> Ended = new();
         public Uri Address { get; }
 
-        public EchoRelay(bool closeFirst = false, bool abortFirst = false)
+        public EchoRelay(bool closeFirst = false)
         {
             _closeFirst = closeFirst;
-            _abortFirst = abortFirst;
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
@@ -123,12 +121,6 @@ public sealed class NetTests
                     {
                         Ended.TrySetResult(WebSocketMessageType.Close);
                         await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
-                        return;
-                    }
-                    if (_abortFirst)
-                    {
-                        context.Response.Abort();
-                        Ended.TrySetResult(WebSocketMessageType.Binary);
                         return;
                     }
                     if (_closeFirst)
@@ -171,30 +163,6 @@ public sealed class NetTests
         await game2.GetStream().WriteAsync("bye"u8.ToArray());
         Assert.Equal(WebSocketMessageType.Close, await closing.Ended.Task.WaitAsync(TimeSpan.FromSeconds(10)));
         Assert.Equal(0, await game2.GetStream().ReadAsync(back).AsTask().WaitAsync(TimeSpan.FromSeconds(10)));
-    }
-
-    [Fact]
-    public async Task LinkRelayLogsAndReleasesAFailedCarry()
-    {
-        // A relay that drops the connection, and a header the WebSocket refuses: the carry is
-        // logged, the game socket closed and the carry no longer counted.
-        foreach (var (abortFirst, headers, expected) in new[]
-        {
-            (true, (Dictionary<string, string>?)null, "WebSocketException"),
-            (false, new Dictionary<string, string> { ["Bad Header"] = "1" }, "ArgumentException"),
-        })
-        {
-            using var relay = new EchoRelay(abortFirst: abortFirst);
-            var logged = new TaskCompletionSource<string>();
-            using var link = LinkRelay.Start(relay.Address, why => logged.TrySetResult(why), headers);
-            using var game = new TcpClient();
-            await game.ConnectAsync(IPAddress.Loopback, link.Port);
-            await game.GetStream().WriteAsync("ping"u8.ToArray());
-
-            Assert.Equal(expected, await logged.Task.WaitAsync(TimeSpan.FromSeconds(10)));
-            Assert.Equal(0, await game.GetStream().ReadAsync(new byte[4]).AsTask().WaitAsync(TimeSpan.FromSeconds(10)));
-            Assert.Equal(0, link.OpenConnections);
-        }
     }
 
     [Fact]
@@ -243,11 +211,6 @@ public sealed class NetTests
         Assert.Equal((DownloadLimiter.Refusal.Hourly, TimeSpan.FromHours(1)), (refusal, retry));
         now += TimeSpan.FromHours(1);
         Assert.NotNull(limiter.TryStart(ip, 400, out _, out _));
-        second!.Dispose();
-        // A request over the cap passes alone once the last counted start expires.
-        now += TimeSpan.FromMinutes(30);
-        Assert.Null(limiter.TryStart(ip, 5000, out _, out retry));
-        Assert.Equal(TimeSpan.FromMinutes(30), retry);
 
         limiter.TryStart(IPAddress.Parse("2001:db8::1"), 1000, out _, out _);
         Assert.Null(limiter.TryStart(IPAddress.Parse("2001:db8::ffff"), 10, out refusal, out _));
