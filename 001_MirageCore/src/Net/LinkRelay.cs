@@ -67,15 +67,14 @@ public sealed class LinkRelay : IDisposable
         var ws = new ClientWebSocket();
         try
         {
+            ws.Options.SetRequestHeader("X-Mirage-Link", "1");
+            if (_headers != null)
+                foreach (var (k, v) in _headers) ws.Options.SetRequestHeader(k, v);
+            // Keep-alives stop an idle game connection from being dropped along the way.
+            ws.Options.KeepAliveInterval = TimeSpan.FromSeconds(20);
             string why = "done";
             try
             {
-                // A header the WebSocket refuses ends the carry here, through the finally below.
-                ws.Options.SetRequestHeader("X-Mirage-Link", "1");
-                if (_headers != null)
-                    foreach (var (k, v) in _headers) ws.Options.SetRequestHeader(k, v);
-                // Keep-alives stop an idle game connection from being dropped along the way.
-                ws.Options.KeepAliveInterval = TimeSpan.FromSeconds(20);
                 client.NoDelay = true; // game packets are small and latency-bound
                 using var connect = CancellationTokenSource.CreateLinkedTokenSource(_cts.Token);
                 // Connecting gives up after 15 seconds or when the relay is disposed, whichever
@@ -119,8 +118,7 @@ public sealed class LinkRelay : IDisposable
                     }
                 });
                 // either end going away ends the carry
-                var first = await Task.WhenAny(gameToRelay, relayToGame);
-                if (first == gameToRelay && ws.State == WebSocketState.Open)
+                if (await Task.WhenAny(gameToRelay, relayToGame) == gameToRelay && ws.State == WebSocketState.Open)
                 {
                     // The game is gone: the Close frame goes out before the pumps are stopped,
                     // since cancelling the receive aborts the WebSocket.
@@ -129,9 +127,6 @@ public sealed class LinkRelay : IDisposable
                 }
                 // This stops whichever pump is still running.
                 both.Cancel();
-                // A pump that failed (a connection dropped on either side) ends the carry on its
-                // exception, which is logged below.
-                if (first.IsFaulted) await first;
             }
             catch (Exception ex) { why = ex.GetType().Name; }
             finally
