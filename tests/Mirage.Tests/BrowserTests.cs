@@ -69,16 +69,16 @@ public sealed class BrowserExtensionTests
     [Fact]
     public void ExtensionIdOriginAndHostManifestAgree()
     {
-        using var extension = System.Text.Json.JsonDocument.Parse(File.ReadAllText(Repo("003_Mirage/BrowserExtension/manifest.json")));
+        using var extension = System.Text.Json.JsonDocument.Parse(File.ReadAllText(Repo("src/Mirage/BrowserExtension/manifest.json")));
         // Chrome's id: the first 16 bytes of SHA-256 over the key, each nibble as a letter a-p.
         var hash = System.Security.Cryptography.SHA256.HashData(Convert.FromBase64String(extension.RootElement.GetProperty("key").GetString()!));
         var id = string.Concat(Convert.ToHexStringLower(hash)[..32].Select(c => (char)('a' + Convert.ToInt32(c.ToString(), 16))));
         Assert.Equal(BrowserProtocol.ExtensionId, id);
         Assert.Contains("nativeMessaging", extension.RootElement.GetProperty("permissions").EnumerateArray().Select(p => p.GetString()));
 
-        using var host = System.Text.Json.JsonDocument.Parse(File.ReadAllText(Repo("004_Mirage/com.quatevan.mirage.json")));
+        using var host = System.Text.Json.JsonDocument.Parse(File.ReadAllText(Repo("src/Mirage.BrowserHost/com.quatevan.mirage.json")));
         Assert.Equal(BrowserProtocol.HostName, host.RootElement.GetProperty("name").GetString());
         Assert.Equal([BrowserProtocol.Origin], host.RootElement.GetProperty("allowed_origins").EnumerateArray().Select(o => o.GetString()));
-        Assert.Contains(BrowserProtocol.HostName, File.ReadAllText(Repo("003_Mirage/BrowserExtension/background.js")));
+        Assert.Contains(BrowserProtocol.HostName, File.ReadAllText(Repo("src/Mirage/BrowserExtension/background.js")));
     }
 }

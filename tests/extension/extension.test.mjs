@@ -4,7 +4,7 @@ import assert from "node:assert/strict";
 import { readFileSync } from "node:fs";
 import vm from "node:vm";
 
-const folder = new URL("../../003_Mirage/BrowserExtension/", import.meta.url);
+const folder = new URL("../../src/Mirage/BrowserExtension/", import.meta.url);
 const listeners = () => { const all = []; return { all, addListener: (f) => all.push(f) }; };
 
 function run(file, globals) {
