@@ -46,9 +46,10 @@ public sealed partial class PatchManifest
 }
 
 /// <summary>
-/// one file of the manifest: its path under the game folder, its size and its SHA-256
+/// One file of a patch manifest, with lowercase JSON property names (<see cref="PatchManifest.JsonOptions"/>):
+/// its path under the game folder, its size and its SHA-256.
 /// </summary>
-public sealed partial class PatchFile
+public sealed class PatchFile
 {
     /// <summary>
     /// taken relative to the game folder through SafePath.Combine, and matched without regard to

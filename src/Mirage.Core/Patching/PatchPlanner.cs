@@ -1,6 +1,6 @@
 namespace Mirage.Core.Patching;
 
-public static partial class PatchPlanner
+public static class PatchPlanner
 {
     /// <summary>
     /// progress reports (files hashed so far, files to hash). installed maps a path to the

@@ -3,13 +3,6 @@ using System.Text.Json.Serialization;
 
 namespace Mirage.Core.Patching;
 
-/// <summary>
-/// One file of a patch manifest, with explicit lowercase JSON property names.
-/// </summary>
-public sealed partial class PatchFile
-{
-}
-
 public sealed partial class PatchManifest
 {
     /// <summary>

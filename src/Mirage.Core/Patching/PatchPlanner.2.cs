@@ -1,5 +1,0 @@
-namespace Mirage.Core.Patching;
-
-public static partial class PatchPlanner
-{
-}
