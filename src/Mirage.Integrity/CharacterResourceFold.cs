@@ -15,7 +15,7 @@ public static class CharacterResourceFold
         ArgumentNullException.ThrowIfNull(manifest);
 
         using var accumulator = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-        var anyfound = false;
+        var anyFound = false;
 
         // Path-sort keeps the fold independent of manifest order.
         foreach (var file in manifest.Files.OrderBy(f => f.Path, StringComparer.OrdinalIgnoreCase))
@@ -28,12 +28,12 @@ public static class CharacterResourceFold
                 // Sha256 must be valid hex of even length or FromHexString throws; the raw digest
                 // bytes are appended, not the hex text.
                 accumulator.AppendData(Convert.FromHexString(file.Sha256));
-                anyfound = true;
+                anyFound = true;
             }
         }
 
         // An empty string, not the hash of no input, signals that the manifest lists no
         // character-resource files.
-        return anyfound ? Convert.ToHexString(accumulator.GetHashAndReset()).ToLowerInvariant() : string.Empty;
+        return anyFound ? Convert.ToHexString(accumulator.GetHashAndReset()).ToLowerInvariant() : string.Empty;
     }
 }

@@ -99,7 +99,7 @@ public sealed class IntegrityModule : IIntegrityModule
 		// decide anything about it.
 		var launcher = await SelfHashAsync(ct).ConfigureAwait(false);
 
-		var report = new IntegrityReport
+		return new IntegrityReport
 		{
 			ClientVersion = manifest.Version,
 			ManifestSha256 = manifestSha,
@@ -116,7 +116,6 @@ public sealed class IntegrityModule : IIntegrityModule
 			LauncherGuardChecksum = launcherGuardChecksum ?? "",
 			Files = findings
 		};
-		return report;
 	}
 
 	/// <summary>
