@@ -1,3 +1,4 @@
+using Mirage.Browser;
 using Mirage.Core;
 using System.Diagnostics;
 using System.IO.Pipes;
@@ -17,7 +18,7 @@ internal static class Program
     private static int Main(string[] args)
     {
         // Refuses to run unless the first argument is exactly the expected extension origin.
-        if (args.Length == 0 || args[0] != Mirage.Browser.BrowserProtocol.Origin)
+        if (args.Length == 0 || args[0] != BrowserProtocol.Origin)
             return 2;
         // If one request has been in progress for more than 2.5 s, the whole host exits with code
         // 3. The check runs every 250 ms.
@@ -50,11 +51,11 @@ internal static class Program
         int child = Environment.ProcessId;
         for (int depth = 0; depth < 8; depth++)
         {
-            child = Mirage.Browser.BrowserWindow.ParentProcessId(child);
+            child = BrowserWindow.ParentProcessId(child);
             if (child == 0) break;
             try
             {
-                using var process = System.Diagnostics.Process.GetProcessById(child);
+                using var process = Process.GetProcessById(child);
                 if (process.ProcessName is "chrome" or "msedge") browserProcesses.Add(child);
             }
             catch { break; }
@@ -64,15 +65,15 @@ internal static class Program
         using var output = Console.OpenStandardOutput();
         while (true)
         {
-            Mirage.Browser.BrowserRequest? request =
-                await Mirage.Browser.BrowserProtocol.ReadAsync<Mirage.Browser.BrowserRequest>(input);
+            BrowserRequest? request =
+                await BrowserProtocol.ReadAsync<BrowserRequest>(input);
             // A null read ends the loop, so the host exits when the extension closes the input
             // stream.
             if (request is null) break;
             // Marks the start of work for the watchdog. The finally block clears it even when the
             // request fails.
             Interlocked.Exchange(ref _busySince, Environment.TickCount64);
-            Mirage.Browser.BrowserReply reply;
+            BrowserReply reply;
             try
             {
                 if (request.Type == "open")
@@ -93,14 +94,14 @@ internal static class Program
             {
                 Interlocked.Exchange(ref _busySince, 0);
             }
-            await Mirage.Browser.BrowserProtocol.WriteAsync(output, reply);
+            await BrowserProtocol.WriteAsync(output, reply);
         }
     }
 
     private static NamedPipeClientStream? _pipe;
 
-    private static async Task<Mirage.Browser.BrowserReply> ExchangeAsync(
-        Mirage.Browser.BrowserFrame frame)
+    private static async Task<BrowserReply> ExchangeAsync(
+        BrowserFrame frame)
     {
         try
         {
@@ -111,12 +112,12 @@ internal static class Program
             if (_pipe?.IsConnected != true)
             {
                 _pipe?.Dispose();
-                _pipe = new(".", Mirage.Browser.BrowserProtocol.PipeName,
+                _pipe = new(".", BrowserProtocol.PipeName,
                     PipeDirection.InOut, PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
                 await _pipe.ConnectAsync(timeout.Token);
             }
-            await Mirage.Browser.BrowserProtocol.WriteAsync(_pipe, frame, timeout.Token);
-            return await Mirage.Browser.BrowserProtocol.ReadAsync<Mirage.Browser.BrowserReply>(
+            await BrowserProtocol.WriteAsync(_pipe, frame, timeout.Token);
+            return await BrowserProtocol.ReadAsync<BrowserReply>(
                 _pipe, timeout.Token) ?? new();
         }
         catch
@@ -128,12 +129,12 @@ internal static class Program
         }
     }
 
-    private static Mirage.Browser.BrowserFrame Map(
-        Mirage.Browser.BrowserRequest request,
+    private static BrowserFrame Map(
+        BrowserRequest request,
         HashSet<int> browserProcesses)
     {
         long now = Environment.TickCount64;
-        var foreground = Mirage.Browser.BrowserWindow.Foreground();
+        var foreground = BrowserWindow.Foreground();
         if (foreground is not { } window || !browserProcesses.Contains(window.ProcessId))
             return new();
 
@@ -144,12 +145,12 @@ internal static class Program
         if (window.Moving)
             return Frame(window, [], request.SelectedCount, now, "moving");
 
-        using var pixels = new Mirage.Browser.BrowserWindow.PixelScope();
+        using var pixels = new BrowserWindow.PixelScope();
         try
         {
             var cacheRequest = new CacheRequest
             {
-                TreeScope = System.Windows.Automation.TreeScope.Element,
+                TreeScope = TreeScope.Element,
                 AutomationElementMode = AutomationElementMode.Full,
             };
             cacheRequest.Add(AutomationElement.BoundingRectangleProperty);
@@ -161,7 +162,7 @@ internal static class Program
             {
                 using (cacheRequest.Activate())
                     _anchor = AutomationElement.FromHandle((nint)window.Handle).FindFirst(
-                        System.Windows.Automation.TreeScope.Descendants,
+                        TreeScope.Descendants,
                         new AndCondition(
                             new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.Button),
                             new PropertyCondition(AutomationElement.NameProperty, "MirageViewport_" + request.Nonce)));
@@ -193,7 +194,7 @@ internal static class Program
                 return Frame(window, [], request.SelectedCount, now, "waiting");
             }
 
-            var rects = new List<Mirage.Core.ScreenRect>();
+            var rects = new List<ScreenRect>();
             foreach (var source in request.Rects)
             {
                 // Rounds outward to whole pixels and clips to the client area. For example, at
@@ -213,7 +214,7 @@ internal static class Program
 
             // Reads the window again after mapping. A change of size or position in the meantime
             // reports "moving" instead of rectangles that may be stale.
-            var current = Mirage.Browser.BrowserWindow.Foreground();
+            var current = BrowserWindow.Foreground();
             return current is { } after && window.SameLayout(after) && after.Client == window.Client
                 ? Frame(window, [.. rects.Distinct()], request.SelectedCount, now, "ok")
                 : Frame(window, [], request.SelectedCount, now, "moving");
@@ -227,8 +228,8 @@ internal static class Program
         }
     }
 
-    private static Mirage.Browser.BrowserFrame Frame(
-        Mirage.Browser.BrowserWindow window,
+    private static BrowserFrame Frame(
+        BrowserWindow window,
         ScreenRect[] rects,
         int count,
         long time,
