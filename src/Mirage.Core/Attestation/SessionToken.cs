@@ -75,13 +75,13 @@ public static class SessionToken
     {
         var addr = Encoding.UTF8.GetBytes(p.Address   ?? "");
         var bid  = Encoding.UTF8.GetBytes(p.BuildId   ?? "");
-        var nonc = Encoding.UTF8.GetBytes(p.Nonce     ?? "");
+        var nonce = Encoding.UTF8.GetBytes(p.Nonce     ?? "");
         // Each length is stored in one byte, so a field over 255 UTF-8 bytes cannot be encoded.
         // Null fields encode as empty.
-        if (addr.Length > 255 || bid.Length > 255 || nonc.Length > 255)
+        if (addr.Length > 255 || bid.Length > 255 || nonce.Length > 255)
             throw new ArgumentException("A token field is too long.");
 
-        var buf = new byte[1 + 8 + 8 + 1 + addr.Length + 1 + bid.Length + 1 + nonc.Length];
+        var buf = new byte[1 + 8 + 8 + 1 + addr.Length + 1 + bid.Length + 1 + nonce.Length];
         int i = 0;
         buf[i++] = Version;
         // Whole seconds only, so sub-second precision is lost.
@@ -89,7 +89,7 @@ public static class SessionToken
         BinaryPrimitives.WriteInt64BigEndian(buf.AsSpan(i), p.Expires.ToUnixTimeSeconds()); i += 8;
         buf[i++] = (byte)addr.Length; addr.CopyTo(buf, i); i += addr.Length;
         buf[i++] = (byte)bid.Length;  bid.CopyTo(buf, i);  i += bid.Length;
-        buf[i++] = (byte)nonc.Length; nonc.CopyTo(buf, i);
+        buf[i++] = (byte)nonce.Length; nonce.CopyTo(buf, i);
         return buf;
     }
 
@@ -105,9 +105,9 @@ public static class SessionToken
             if (b.Length < 1 + 16 + 2 || b[i++] != Version) return null;
             var issued  = DateTimeOffset.FromUnixTimeSeconds(BinaryPrimitives.ReadInt64BigEndian(b.AsSpan(i))); i += 8;
             var expires = DateTimeOffset.FromUnixTimeSeconds(BinaryPrimitives.ReadInt64BigEndian(b.AsSpan(i))); i += 8;
-            var addr = Next(); var bid = Next(); var nonc = Next();
+            var addr = Next(); var bid = Next(); var nonce = Next();
             // Bytes left after the nonce reject the token.
-            return i == b.Length ? new Payload(issued, expires, addr, bid, nonc) : null;
+            return i == b.Length ? new Payload(issued, expires, addr, bid, nonce) : null;
         }
         catch { return null; }
     }

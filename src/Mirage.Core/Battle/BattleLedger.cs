@@ -1106,30 +1106,30 @@ public sealed class BattleLedger
     /// <summary>One client's feed into a zone's ledger.</summary>
     public sealed class Connection : IZoneSink, IDisposable
     {
-        readonly BattleLedger _l;
-        readonly Zone _z;
+        readonly BattleLedger _ledger;
+        readonly Zone _zone;
 
         public string Address { get; }
         public ushort MyHandle { get; private set; }
         public byte[]? MyName { get; private set; }
-        public string ZoneName => _z.Name;
+        public string ZoneName => _zone.Name;
 
-        internal Connection(BattleLedger l, Zone z, string address)
+        internal Connection(BattleLedger ledger, Zone zone, string address)
         {
-            _l = l;
-            _z = z;
+            _ledger = ledger;
+            _zone = zone;
             Address = address;
         }
 
         public void Dispose()
         {
-            lock (_z.Lock)
-                _z.Conns.Remove(this);
+            lock (_zone.Lock)
+                _zone.Conns.Remove(this);
         }
 
         public void OwnName(ReadOnlySpan<byte> name)
         {
-            lock (_z.Lock)
+            lock (_zone.Lock)
             {
                 MyName = TrimName(name);
                 Remember();
@@ -1138,7 +1138,7 @@ public sealed class BattleLedger
 
         public void OwnHandle(ushort handle)
         {
-            lock (_z.Lock)
+            lock (_zone.Lock)
             {
                 MyHandle = handle;
                 Remember();
@@ -1149,67 +1149,67 @@ public sealed class BattleLedger
         {
             if (MyHandle == 0 || MyName is not { Length: > 0 })
                 return;
-            if (_z.Players.TryGetValue(MyHandle, out var who))
+            if (_zone.Players.TryGetValue(MyHandle, out var who))
                 who.Name = MyName;
             else
-                _z.Players[MyHandle] = new Who { Name = MyName };
+                _zone.Players[MyHandle] = new Who { Name = MyName };
             // A handle known as this client's own player is no longer treated as a mob.
-            _z.MobIds.Remove(MyHandle);
+            _zone.MobIds.Remove(MyHandle);
         }
 
         public void Player(ushort handle, ReadOnlySpan<byte> name, byte cls, uint guild)
         {
-            lock (_z.Lock)
+            lock (_zone.Lock)
             {
-                _z.Players[handle] = new Who { Name = TrimName(name), Cls = cls, Guild = guild };
-                _z.MobIds.Remove(handle);
+                _zone.Players[handle] = new Who { Name = TrimName(name), Cls = cls, Guild = guild };
+                _zone.MobIds.Remove(handle);
             }
         }
 
         public void Mob(ushort handle, ushort mobId)
         {
-            lock (_z.Lock)
+            lock (_zone.Lock)
             {
-                _z.Players.Remove(handle);
+                _zone.Players.Remove(handle);
                 // A new mob id on a known handle means another mob took it; the old fight is
                 // retired and order state reset.
-                if (_z.MobIds.TryGetValue(handle, out var known) && known != mobId)
+                if (_zone.MobIds.TryGetValue(handle, out var known) && known != mobId)
                 {
-                    _l.Retire(_z, handle, _l._now());
-                    _z.ObjOf(handle).Reset();
+                    _ledger.Retire(_zone, handle, _ledger._now());
+                    _zone.ObjOf(handle).Reset();
                 }
-                _z.MobIds[handle] = mobId;
-                if (_z.Fights.TryGetValue(handle, out var fight) && fight.MobId == 0)
+                _zone.MobIds[handle] = mobId;
+                if (_zone.Fights.TryGetValue(handle, out var fight) && fight.MobId == 0)
                     fight.MobId = mobId;
             }
         }
 
         public void TargetInfo(ushort handle, uint hp, uint maxHp, ushort order)
         {
-            lock (_z.Lock)
-                _l.OnPoint(_z, handle, hp, maxHp, order, _l._now());
+            lock (_zone.Lock)
+                _ledger.OnPoint(_zone, handle, hp, maxHp, order, _ledger._now());
         }
 
         public void Hit(in HitEvent e)
         {
             string? line;
-            lock (_z.Lock)
-                line = _l.OnHit(_z, e, _l._now());
+            lock (_zone.Lock)
+                line = _ledger.OnHit(_zone, e, _ledger._now());
             // Callbacks run after the zone lock is released, so a handler may call back into the
             // ledger.
             if (line != null)
-                _l.FightEnded?.Invoke(line);
-            _l.DrainRecords();
+                _ledger.FightEnded?.Invoke(line);
+            _ledger.DrainRecords();
         }
 
         public void Killed(ushort dead, ushort attacker)
         {
             string? line;
-            lock (_z.Lock)
-                line = _l.OnKilled(_z, dead, attacker, _l._now());
+            lock (_zone.Lock)
+                line = _ledger.OnKilled(_zone, dead, attacker, _ledger._now());
             if (line != null)
-                _l.FightEnded?.Invoke(line);
-            _l.DrainRecords();
+                _ledger.FightEnded?.Invoke(line);
+            _ledger.DrainRecords();
         }
 
         void IZoneSink.Hit(in HitEvent e) => Hit(in e);

@@ -79,19 +79,19 @@ public sealed class BattleLive
                                        .Select(kv => kv.Key).ToList())
                 _fights.Remove(key);
 
-            var key2 = (r.MobId, r.Mob);
+            var mobKey = (r.MobId, r.Mob);
             // A recapture of the same mob that starts its next encounter is a
             // NEW fight even though the mob identity is unchanged.
-            if (_fights.TryGetValue(key2, out var corpse) && IsNextMonster(corpse, r, now))
-                _fights.Remove(key2);
-            if (!_fights.TryGetValue(key2, out var f))
+            if (_fights.TryGetValue(mobKey, out var corpse) && IsNextMonster(corpse, r, now))
+                _fights.Remove(mobKey);
+            if (!_fights.TryGetValue(mobKey, out var f))
             {
                 // Remove only when adding a NEW fight would exceed the cap; the
                 // reap above already drops expired fights.
                 if (_fights.Count >= MaxFights)
                     _fights.Remove(_fights.MinBy(kv => kv.Value.Last).Key);
                 f = new();
-                _fights[key2] = f;
+                _fights[mobKey] = f;
             }
             // A report that fell well below the sender's previous one starts a
             // new span; the previous one is kept in the archive.

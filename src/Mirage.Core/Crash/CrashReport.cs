@@ -16,7 +16,7 @@ namespace Mirage.Core.Crash;
 /// </summary>
 public sealed class CrashReport
 {
-    public int V { get; set; } = 1;
+    public int V { get; set; } = CurrentVersion;
     public string InstallId { get; set; } = "";
     public string Launcher { get; set; } = "";
     public string Client { get; set; } = "";
@@ -37,14 +37,14 @@ public sealed class CrashReport
     /// </summary>
     public CrashReport Normalized() => new CrashReport
     {
-        V = 1, InstallId = Sanitise(InstallId, 40), Launcher = Sanitise(Launcher, 32), Client = Sanitise(Client, 32), Mode = Sanitise(Mode, 8), ExitCode = Sanitise(ExitCode, 12), RunSeconds = Math.Clamp(RunSeconds, 0, 315360000), Os = Sanitise(Os, 120), Cpu = Sanitise(Cpu, 120), Gpu = Sanitise(Gpu, 120), Driver = Sanitise(Driver, 60), RamMb = Math.Clamp(RamMb, 0, 4000000), EacMode = Math.Clamp(EacMode, 0, 9), Test = Test, HookLines = ScrubLines(HookLines), LauncherLog = ScrubLines(LauncherLog), EacLog = ScrubLines(EacLog),
+        V = CurrentVersion, InstallId = Sanitise(InstallId, 40), Launcher = Sanitise(Launcher, 32), Client = Sanitise(Client, 32), Mode = Sanitise(Mode, 8), ExitCode = Sanitise(ExitCode, 12), RunSeconds = Math.Clamp(RunSeconds, 0, 315360000), Os = Sanitise(Os, 120), Cpu = Sanitise(Cpu, 120), Gpu = Sanitise(Gpu, 120), Driver = Sanitise(Driver, 60), RamMb = Math.Clamp(RamMb, 0, 4000000), EacMode = Math.Clamp(EacMode, 0, 9), Test = Test, HookLines = ScrubLines(HookLines), LauncherLog = ScrubLines(LauncherLog), EacLog = ScrubLines(EacLog),
     };
 
     internal static string Sanitise(string? s, int max)
     {
-        string o = Scrub(s);
+        string scrubbed = Scrub(s);
         // Scrub already caps at MaxLineLength, so this second cut applies the per-field limit.
-        return o.Length <= max ? Scrub(s) : o[..max];
+        return scrubbed.Length <= max ? scrubbed : scrubbed[..max];
     }
 
     /// Serializes the report with camelCase keys.
@@ -54,7 +54,7 @@ public sealed class CrashReport
     {
         // Deserialize returns null for the JSON literal null, and that null passes through here.
         try { return JsonSerializer.Deserialize<CrashReport>(json, Json)?.Normalized(); }
-        catch (JsonException _) { return null; }
+        catch (JsonException) { return null; }
     }
 
     /// False for a clean exit and for the launcher's own end codes; true for
@@ -143,16 +143,16 @@ public sealed class CrashReport
 
     static List<string> ScrubLines(List<string>? lines)
     {
-        var outp = new List<string>();
-        if (lines is null) return outp;
+        var kept = new List<string>();
+        if (lines is null) return kept;
         foreach (string line in lines)
         {
-            if (outp.Count >= MaxLines) break;
+            if (kept.Count >= MaxLines) break;
             string t = Scrub(line);
             // Lines that are empty after scrubbing are dropped and do not count toward MaxLines.
-            if (t.Length > 0) outp.Add(t);
+            if (t.Length > 0) kept.Add(t);
         }
-        return outp;
+        return kept;
     }
 
     public const int CurrentVersion = 1;
@@ -166,10 +166,10 @@ public sealed class CrashReport
         Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
     };
     static readonly JsonSerializerOptions JsonPretty = new JsonSerializerOptions(Json) { WriteIndented = true };
-    static readonly System.Text.RegularExpressions.Regex UserPath =
-        new System.Text.RegularExpressions.Regex(
+    static readonly Regex UserPath =
+        new Regex(
             @"(?i)([A-Z]:[\\/]+Users[\\/]+)[^\\/""'<>|:*?\x00-\x1F]+",
-            System.Text.RegularExpressions.RegexOptions.Compiled);
+            RegexOptions.Compiled);
 
     public long RunSeconds { get; set; }
     public int RamMb { get; set; }

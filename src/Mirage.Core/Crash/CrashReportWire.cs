@@ -12,7 +12,7 @@ public static class CrashReportWire
     public static string BuildRequest(string? sessionToken, CrashReport report)
     {
         if (!string.IsNullOrEmpty(sessionToken) && sessionToken.Any(char.IsWhiteSpace))
-            throw new System.ArgumentException("The session token must have no whitespace.", nameof(sessionToken));
+            throw new ArgumentException("The session token must have no whitespace.", nameof(sessionToken));
         // The report is normalized before sending, so the body matches what the server-side parse
         // would produce.
         string body = report.Normalized().ToJson(false);
@@ -27,17 +27,17 @@ public static class CrashReportWire
     {
         // This is the same limit as CrashReport.MaxBodyBytes, counted in characters rather than
         // bytes.
-        if (string.IsNullOrEmpty(body) || body.Length > 98304) return null;
+        if (string.IsNullOrEmpty(body) || body.Length > CrashReport.MaxBodyBytes) return null;
         int nl = body.IndexOf('\n');
         // nl < 3 rejects a line that is only "K " with nothing after it.
-        if (nl < 3 || !body.StartsWith("K ", System.StringComparison.Ordinal)) return null;
-        string grain = body[2..nl].Trim();
-        if (grain.Length == 0 || grain.Length > 1100) return null;
-        if (grain.Any(char.IsWhiteSpace)) return null;
+        if (nl < 3 || !body.StartsWith("K ", StringComparison.Ordinal)) return null;
+        string token = body[2..nl].Trim();
+        if (token.Length == 0 || token.Length > 1100) return null;
+        if (token.Any(char.IsWhiteSpace)) return null;
         CrashReport? report = CrashReport.FromJson(body[(nl + 1)..]);
         // ExitCode is required; the other fields may be empty after normalization.
         if (report is null || report.ExitCode.Length == 0) return null;
-        return (grain == "-" ? null : grain, report);
+        return (token == "-" ? null : token, report);
     }
 
     /// The ID is "CR-" + 8 Crockford-base32 characters (11 characters);
@@ -49,7 +49,7 @@ public static class CrashReportWire
     {
         if (string.IsNullOrEmpty(body) || body.Length > 32) return null;
         string t = body.Trim();
-        if (!t.StartsWith("ID ", System.StringComparison.Ordinal) || !CrashId.IsValid(t[3..])) return null;
+        if (!t.StartsWith("ID ", StringComparison.Ordinal) || !CrashId.IsValid(t[3..])) return null;
         return t[3..];
     }
 }

@@ -27,8 +27,8 @@ public static partial class EacFrame
         // The length counts the type byte plus the payload, not the prefix itself. A 10-byte
         // payload writes 11 and makes a 13-byte frame.
         BinaryPrimitives.WriteUInt16BigEndian(frame, (ushort)(1 + payload.Length));
-        frame[2] = type;
-        payload.CopyTo(frame.AsSpan(3));
+        frame[HeaderLength] = type;
+        payload.CopyTo(frame.AsSpan(HeaderLength + 1));
         return frame;
     }
 
@@ -44,7 +44,7 @@ public static partial class EacFrame
     /// <summary>Read one frame from a stream; null on a clean end before the first byte.</summary>
     public static async Task<(byte Type, byte[] Payload)?> ReadAsync(Stream stream, CancellationToken ct)
     {
-        var header = new byte[2];
+        var header = new byte[HeaderLength];
         // The first byte is read alone so that an end before any byte returns null. An end after
         // that byte throws from ReadExactlyAsync.
         int r = await stream.ReadAsync(header.AsMemory(0, 1), ct).ConfigureAwait(false);

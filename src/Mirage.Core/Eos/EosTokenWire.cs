@@ -28,12 +28,12 @@ public static class EosTokenWire
     {
         // The 8 extra characters allow for the "T " prefix and trailing CR/LF around a
         // maximum-length token.
-        if (string.IsNullOrEmpty(body) || body.Length > 1024 + 8) return null;
+        if (string.IsNullOrEmpty(body) || body.Length > EosAccessToken.MaxTokenLength + 8) return null;
         string trimmed = body.TrimEnd('\r', '\n');
         if (!trimmed.StartsWith("T ", StringComparison.Ordinal)) return null;
         string token = trimmed[2..];
         if (token.Length == 0 || token.Length > EosAccessToken.MaxTokenLength) return null;
-        if (!token.StartsWith("mt1.", StringComparison.Ordinal)) return null;
+        if (!token.StartsWith(EosAccessToken.Prefix + ".", StringComparison.Ordinal)) return null;
         // Only visible ASCII from '!' to '~' is allowed, so a token with embedded spaces or
         // control characters is rejected.
         foreach (char c in token) if (c is < '!' or > '~') return null;

@@ -15,7 +15,7 @@ public static class EosUserInfo
     /// 503 when no public keys are configured; 401 with a WWW-Authenticate
     /// challenge when the bearer token is missing or fails verification;
     /// otherwise 200 with the {sub,nickname} JSON.
-    public static Result Respond(string? authorizationHeader, System.Collections.Generic.IReadOnlyList<string> publicKeyPems, System.DateTimeOffset? now = null)
+    public static Result Respond(string? authorizationHeader, IReadOnlyList<string> publicKeyPems, DateTimeOffset? now = null)
     {
         // With no keys no token can ever verify, so this is reported as unavailable (503) rather
         // than as a bad token (401).
@@ -38,7 +38,7 @@ public static class EosUserInfo
     {
         if (string.IsNullOrWhiteSpace(header)) return null;
         const string scheme = "Bearer ";
-        if (!header.StartsWith(scheme, System.StringComparison.OrdinalIgnoreCase)) return null;
+        if (!header.StartsWith(scheme, StringComparison.OrdinalIgnoreCase)) return null;
         // Whitespace after the scheme is trimmed, so "Bearer    x" yields "x".
         string t = header[scheme.Length..].Trim();
         return t.Length == 0 ? null : t;

@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
+using Mirage.Core.Attestation;
 
 namespace Mirage.Core.Net;
 
@@ -9,7 +10,7 @@ namespace Mirage.Core.Net;
 /// counterparts can never be banned — one wrong click would otherwise lock the admin out of the house.
 public static class BanRules
 {
-    public readonly record struct Entry(System.Net.IPAddress Network, int Prefix, string Text);
+    public readonly record struct Entry(IPAddress Network, int Prefix, string Text);
 
     // Everything this tool must never be able to refuse, as network + prefix.
     private static readonly (string Ip, int Prefix)[] Protected =
@@ -92,7 +93,7 @@ public static class BanRules
             !(t.StartsWith("hw", StringComparison.OrdinalIgnoreCase)
             || t.StartsWith("mg", StringComparison.OrdinalIgnoreCase)))
         { problem = "not a hw: / mg: entry"; return false; }
-        string id = Mirage.Core.Attestation.HardwareClaims.Clean(t[3..]);
+        string id = HardwareClaims.Clean(t[3..]);
         if (id.Length == 0) { problem = "a PC id is exactly 32 hex characters"; return false; }
         // Lowercase the scheme so the same id always reads the same way.
         normalized = t[..2].ToLowerInvariant() + ":" + id;

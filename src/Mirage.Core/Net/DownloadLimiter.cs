@@ -150,10 +150,10 @@ public sealed partial class DownloadLimiter
 
     private sealed class Lease(Entry e) : IDisposable
     {
-        private Entry? _e = e;
+        private Entry? _entry = e;
         public void Dispose()
         {
-            var entry = Interlocked.Exchange(ref _e, null); // exactly once however many times called
+            var entry = Interlocked.Exchange(ref _entry, null); // exactly once however many times called
             if (entry == null) return;
             lock (entry) entry.Active--;
         }

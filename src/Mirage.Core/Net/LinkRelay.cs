@@ -82,11 +82,11 @@ public sealed class LinkRelay : IDisposable
                 connect.CancelAfter(TimeSpan.FromSeconds(15));
                 // IPv4 only: a default connect may pick IPv6, and the relay would then see the
                 // carry arrive from a different address than the client's other channels.
-                using var handler = new System.Net.Http.SocketsHttpHandler
+                using var handler = new SocketsHttpHandler
                 {
                     ConnectCallback = ConnectIPv4Async
                 };
-                using var invoker = new System.Net.Http.HttpMessageInvoker(handler);
+                using var invoker = new HttpMessageInvoker(handler);
                 // This overload sends the upgrade through the handler above, so ConnectIPv4Async
                 // makes the socket.
                 await ws.ConnectAsync(_relay, invoker, connect.Token);
@@ -146,7 +146,7 @@ public sealed class LinkRelay : IDisposable
         finally { ws.Dispose(); }
     }
 
-    private static async ValueTask<Stream> ConnectIPv4Async(System.Net.Http.SocketsHttpConnectionContext ctx,
+    private static async ValueTask<Stream> ConnectIPv4Async(SocketsHttpConnectionContext ctx,
         CancellationToken ct)
     {
         // Only IPv4 (A) records are asked for.

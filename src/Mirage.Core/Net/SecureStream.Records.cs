@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -21,11 +22,11 @@ public sealed partial class SecureStream : Stream
         try { plainLength = SecureChannel.Opener.ReadLength(_header); }
         catch (SecureChannelException) { _dead = true; throw; }
         // The body is the plaintext length plus 16 more bytes on the wire.
-        var body = new byte[plainLength + 16];
+        var body = new byte[plainLength + SecureChannel.TagLength];
         await ReadExactAsync(body, ct, allowEmpty: false).ConfigureAwait(false);
         // The buffer only grows, and never below 16384 bytes, the size writers seal at, so
         // ordinary records reuse it.
-        if (_plain.Length < plainLength) _plain = new byte[Math.Max(plainLength, 16384)];
+        if (_plain.Length < plainLength) _plain = new byte[Math.Max(plainLength, SecureChannel.MaxPlaintext)];
         try
         {
             _in.Open(_header, body, _plain.AsSpan(0, plainLength));
@@ -65,9 +66,9 @@ public sealed partial class SecureStream : Stream
             if (_dead) throw new SecureChannelException("dead");
             // Writes larger than 16384 bytes are split, and each chunk becomes its own record. A
             // 40000-byte write gives records of 16384, 16384 and 7232.
-            for (var pos = 0; pos < buffer.Length; pos += 16384)
+            for (var pos = 0; pos < buffer.Length; pos += SecureChannel.MaxPlaintext)
             {
-                var n = Math.Min(16384, buffer.Length - pos);
+                var n = Math.Min(SecureChannel.MaxPlaintext, buffer.Length - pos);
                 var record = _out.Seal(buffer.Span.Slice(pos, n));
                 // Records are written while the lock is held, so they reach the inner stream in
                 // the order they were sealed.
@@ -93,7 +94,7 @@ public sealed partial class SecureStream : Stream
             _dead = true;
             // The decrypted plaintext is wiped. A read after dispose throws because the stream is
             // dead.
-            System.Security.Cryptography.CryptographicOperations.ZeroMemory(_plain);
+            CryptographicOperations.ZeroMemory(_plain);
             _writeLock.Dispose();
         }
         base.Dispose(disposing);

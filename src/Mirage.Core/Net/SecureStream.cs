@@ -16,7 +16,7 @@ public sealed partial class SecureStream : Stream
     private readonly SecureChannel.Sealer _out;
     private readonly SecureChannel.Opener _in;
     private readonly SemaphoreSlim _writeLock = new(1, 1);
-    private readonly byte[] _header = new byte[2];
+    private readonly byte[] _header = new byte[SecureChannel.HeaderLength];
     private byte[] _plain = [];
     private int _plainPos, _plainLen;
     private bool _dead;

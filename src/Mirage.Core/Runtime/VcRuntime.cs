@@ -83,8 +83,8 @@ public sealed class VcRuntimeSetup
         if (!wasMissing) WriteMarker(bundled);
         // the runtime files are read again, so the outcome rests on what is on disk and not only
         // on the exit code.
-        var (after, after1) = ReadInstalled();
-        var installedNow = !VcRuntimeRules.IsMissing(after) && !VcRuntimeRules.IsMissing(after1);
+        var (vcAfter, cpAfter) = ReadInstalled();
+        var installedNow = !VcRuntimeRules.IsMissing(vcAfter) && !VcRuntimeRules.IsMissing(cpAfter);
         var acceptable = VcRuntimeRules.InterpretExit(exit);
         if (installedNow)
         {
@@ -92,7 +92,7 @@ public sealed class VcRuntimeSetup
             if (wasMissing)
                 return new(acceptable == VcRuntimeRules.ExitKind.RestartNeeded
                     ? VcRuntimeOutcome.RestartNeeded : VcRuntimeOutcome.Installed, exit);
-            var improved = VcRuntimeRules.Min(after, after1) > VcRuntimeRules.Min(vc, cp);
+            var improved = VcRuntimeRules.Min(vcAfter, cpAfter) > VcRuntimeRules.Min(vc, cp);
             // where there was something, only a raised version counts as installed
             return new(improved ? VcRuntimeOutcome.Installed : VcRuntimeOutcome.AlreadyCurrent, exit);
         }
