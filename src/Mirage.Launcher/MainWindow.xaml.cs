@@ -248,7 +248,7 @@ public partial class MainWindow : Window
             // Puts the clock 0.63 s into the still class's turn, its fully-faded-in point, so
             // turning motion on does not restart from a fade. For class 0: Delay 5.4 plus 0.63
             // gives 6.03.
-            _t = ((Delay(_staticClass) % Cycle) + Cycle) % Cycle + At(KeyMove);
+            _sceneClock = ((Delay(_staticClass) % Cycle) + Cycle) % Cycle + At(KeyMove);
         }
         else
         {
@@ -289,7 +289,7 @@ public partial class MainWindow : Window
 
     /// <summary>Scene clock in seconds: figures, names, chips and the stage timer
     /// all read this one value.</summary>
-    private double _t;
+    private double _sceneClock;
     private bool _framing;
 
     private const int NoClick = -1;
@@ -297,7 +297,7 @@ public partial class MainWindow : Window
 
     private void StartTurns()
     {
-        _t = 0.0;
+        _sceneClock = 0.0;
         Render();
     }
 
@@ -346,16 +346,16 @@ public partial class MainWindow : Window
         // Hovering freezes the clock, but a pending hold still runs so a clicked class finishes
         // fading in.
         if (_hoverPaused && !pending) return;
-        var t = _t + dt;
+        var t = _sceneClock + dt;
         // Snaps to exactly _holdAt and drops the overshoot, then starts the 12-second hold.
         if (pending && t >= _holdAt)
         {
-            _t = _holdAt;
+            _sceneClock = _holdAt;
             _holdAt = double.NaN;
             _holdUntil = walltime + HoldAfterClick;
             return;
         }
-        _t = t;
+        _sceneClock = t;
     }
 
     private void Render()
@@ -368,7 +368,7 @@ public partial class MainWindow : Window
         var width = 0.0;
         for (var i = 0; i < 6; i++)
         {
-            var pct = Pct(i, _t);
+            var pct = Pct(i, _sceneClock);
             double op, x, nameOp, nameY, hot, chip, bar;
             if (_clickFade && i != _clicked)
             {
@@ -490,16 +490,16 @@ public partial class MainWindow : Window
     private void HoldClass(int i)
     {
         if (!_motionOn) { _staticClass = i; Render(); AppLog.Write("[MX-15]"); return; }
-        var pct = Pct(i, _t);
+        var pct = Pct(i, _sceneClock);
         // Only the class on screen, or the one already clicked, can be held in place, and only
         // before its fade-out starts at 14 %. Any other class gets the jump-and-crossfade below.
-        if (pct < ShowEnd && (i == CurrentClass(_t) || _clicked == i))
+        if (pct < ShowEnd && (i == CurrentClass(_sceneClock) || _clicked == i))
         {
             if (pct < KeyMove)
             {
                 // Still fading in, so the hold starts where this class reaches full opacity (phase
                 // 0.63 s). Advance stops the clock exactly there.
-                _holdAt = _t + At(KeyMove) - Phase(i, _t);
+                _holdAt = _sceneClock + At(KeyMove) - Phase(i, _sceneClock);
                 _clicked = i; Render();
                 AppLog.Write("[MX-15]");
                 return;
@@ -510,7 +510,7 @@ public partial class MainWindow : Window
             AppLog.Write("[MX-15]");
             return;
         }
-        // Snapshots every figure before _t jumps. From here on, the other classes fade out from
+        // Snapshots every figure before _sceneClock jumps. From here on, the other classes fade out from
         // these values on wall time instead of following their keyframes, which would snap them to
         // new positions.
         for (var j = 0; j < 6; j++)
@@ -531,9 +531,9 @@ public partial class MainWindow : Window
         }
         // Start of the clicked class's turn in the current 18-second cycle. The double modulo
         // keeps negative delays in range; for class 4, Delay is -0.6, which gives 17.4. The result
-        // can be ahead of or behind _t, so the scene clock may jump backwards.
-        var cycleStart = (((Delay(i) % Cycle) + Cycle) % Cycle) + Math.Floor(_t / Cycle) * Cycle;
-        _t = cycleStart + At(lo);
+        // can be ahead of or behind _sceneClock, so the scene clock may jump backwards.
+        var cycleStart = (((Delay(i) % Cycle) + Cycle) % Cycle) + Math.Floor(_sceneClock / Cycle) * Cycle;
+        _sceneClock = cycleStart + At(lo);
         _holdAt = cycleStart + At(KeyMove);
         _holdUntil = DateTime.MinValue;
         _clickFade = true; _clickWall = DateTime.UtcNow;
@@ -801,12 +801,12 @@ public partial class MainWindow : Window
             var tr = (TranslateTransform)e.RenderTransform;
             var inf = RepeatBehavior.Forever;
             var begin = TimeSpan.FromSeconds(delay);
-            var dur_ = new Duration(TimeSpan.FromSeconds(dur));
-            Loop(tr, TranslateTransform.XProperty, new DoubleAnimation(0, drift, dur_) { RepeatBehavior = inf, BeginTime = begin });
-            Loop(tr, TranslateTransform.YProperty, new DoubleAnimation(0, -720, dur_) { RepeatBehavior = inf, BeginTime = begin });
+            var duration = new Duration(TimeSpan.FromSeconds(dur));
+            Loop(tr, TranslateTransform.XProperty, new DoubleAnimation(0, drift, duration) { RepeatBehavior = inf, BeginTime = begin });
+            Loop(tr, TranslateTransform.YProperty, new DoubleAnimation(0, -720, duration) { RepeatBehavior = inf, BeginTime = begin });
             Loop(e, OpacityProperty, new DoubleAnimationUsingKeyFrames
             {
-                Duration = dur_, RepeatBehavior = inf, BeginTime = begin,
+                Duration = duration, RepeatBehavior = inf, BeginTime = begin,
                 KeyFrames =
                 {
                     new LinearDoubleKeyFrame(0, KeyTime.FromPercent(0)),
@@ -979,7 +979,7 @@ public partial class MainWindow : Window
         _clicked = NoClick;
         _holdAt = double.NaN;
         _holdUntil = DateTime.MinValue;
-        _t = t;
+        _sceneClock = t;
         Render();
     }
 

@@ -68,7 +68,7 @@ public static class LinkRoute
     /// <summary>
     /// These files sit beside the log, or in the temp folder when the log path has no directory.
     /// </summary>
-    private static string File_ =>
+    private static string RouteFile =>
         Path.Combine(Path.GetDirectoryName(AppLog.Path) ?? Path.GetTempPath(), "route.txt");
 
     private static string HintFile =>
@@ -94,7 +94,7 @@ public static class LinkRoute
     // the next client through a route this same code already proved unreachable.
     private static void Forget()
     {
-        try { System.IO.File.Delete(File_); } catch (Exception) { }
+        try { File.Delete(RouteFile); } catch (Exception) { }
     }
 
     private static LinkRelay? _relay;
