@@ -34,7 +34,7 @@ public static class PatchPlanner
                 else
                     needs[i] = true;
             }
-            else if (!System.IO.File.Exists(localPath) || new System.IO.FileInfo(localPath).Length != file.Size)
+            else if (!File.Exists(localPath) || new FileInfo(localPath).Length != file.Size)
                 needs[i] = true;
             else if (mustHash != null && !mustHash(file.Path)
                 && installed != null && installed.TryGetValue(file.Path, out var known)

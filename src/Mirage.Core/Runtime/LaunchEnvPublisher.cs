@@ -99,10 +99,10 @@ public sealed class LaunchEnvPublisher : IDisposable
             try
             {
                 map = MemoryMappedFile.CreateNew(
-                    LaunchEnvBlock.NameFor(processId), 16384,
+                    LaunchEnvBlock.NameFor(processId), LaunchEnvBlock.BlockSize,
                     MemoryMappedFileAccess.ReadWrite);
                 using var view = map.CreateViewAccessor(
-                    0, 16384, MemoryMappedFileAccess.ReadWrite);
+                    0, LaunchEnvBlock.BlockSize, MemoryMappedFileAccess.ReadWrite);
                 // The reader stops at the first NUL that follows a valid MRGENV1 line.
                 // Body first, header second: no reader can validate a half-copy.
                 view.WriteArray(s_header.Length, _body, 0, _body.Length);

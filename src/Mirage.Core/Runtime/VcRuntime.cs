@@ -54,7 +54,7 @@ public sealed class VcRuntimeSetup
     public async Task<VcRuntimeResult> EnsureAsync(Action? onInstalling = null, CancellationToken ct = default)
     {
         var (vc, cp) = ReadInstalled();
-        var bundled = System.IO.File.Exists(_installerPath) ? Normalize(_readVersion(_installerPath)) : null;
+        var bundled = File.Exists(_installerPath) ? Normalize(_readVersion(_installerPath)) : null;
         var need = VcRuntimeRules.Decide(vc, cp, bundled);
         if (need == VcRuntimeRules.Need.None) return new(VcRuntimeOutcome.Present, 0);
         if (need == VcRuntimeRules.Need.Refuse) return new(VcRuntimeOutcome.NoInstaller, 0);
@@ -72,7 +72,7 @@ public sealed class VcRuntimeSetup
         {
             return new(VcRuntimeOutcome.TimedOut, 0);
         }
-        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or System.IO.IOException
+        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or IOException
             or InvalidOperationException)
         {
             // the installer could not be started at all
@@ -106,7 +106,7 @@ public sealed class VcRuntimeSetup
     /// <summary>
     /// both runtime files must be present for the runtime to count as installed afterwards.
     /// </summary>
-    private (Version? Old, Version? Old2) ReadInstalled() =>
+    private (Version? VcRuntime, Version? Msvcp) ReadInstalled() =>
         (Normalize(_readVersion(Path.Combine(_systemDir, VcRuntimeRules.Files[0]))),
          Normalize(_readVersion(Path.Combine(_systemDir, VcRuntimeRules.Files[1]))));
 
@@ -116,7 +116,7 @@ public sealed class VcRuntimeSetup
     // runs the bundled installer quietly and without a restart, and gives back its exit code
     private async Task<int> RunInstallerAsync(CancellationToken ct)
     {
-        var psi = new ProcessStartInfo(_installerPath, "/install /quiet /norestart")
+        var psi = new ProcessStartInfo(_installerPath, VcRuntimeRules.InstallerArguments)
         {
             UseShellExecute = false, CreateNoWindow = true,
             WorkingDirectory = Path.GetDirectoryName(_installerPath) ?? ""
