@@ -57,11 +57,11 @@ public sealed partial class MainWindow : Window
         ExtendsContentIntoTitleBar = true;
         SetTitleBar(AppTitleBar);
 
-        string appPath = Path.Combine(AppContext.BaseDirectory, "Assets", "Mirage.ico");
-        AppWindow.SetIcon(appPath);
-        AppWindow.SetTaskbarIcon(appPath);
+        string iconPath = Path.Combine(AppContext.BaseDirectory, "Assets", "Mirage.ico");
+        AppWindow.SetIcon(iconPath);
+        AppWindow.SetTaskbarIcon(iconPath);
 
-        // One effective 800x800 daily regardless of monitor arrangement, whole monitor only when smaller.
+        // One effective 800x800 window regardless of monitor arrangement, whole monitor only when smaller.
         DisplayArea display = DisplayArea.GetFromWindowId(AppWindow.Id, DisplayAreaFallback.Primary);
         var work = display.WorkArea;
         // GetDpiForWindow returns 96 at 100% scaling. At 144 DPI, scale is 1.5 and 800 becomes
@@ -239,13 +239,13 @@ public sealed partial class MainWindow : Window
     {
         double scale = GetDpiForWindow(WindowNative.GetWindowHandle(this)) / 96d;
         var work = DisplayArea.GetFromWindowId(AppWindow.Id, DisplayAreaFallback.Primary).WorkArea;
-        if (AppWindow.Presenter is OverlappedPresenter window)
+        if (AppWindow.Presenter is OverlappedPresenter presenter)
         {
             // Rerun on display changes because the DPI and work area can differ on another
             // monitor. At 125% the minimum is 800x712 px, reduced to the work area less 40 when
             // smaller.
-            window.PreferredMinimumWidth = Math.Min((int)(640 * scale), work.Width - 40);
-            window.PreferredMinimumHeight = Math.Min((int)(570 * scale), work.Height - 40);
+            presenter.PreferredMinimumWidth = Math.Min((int)(640 * scale), work.Width - 40);
+            presenter.PreferredMinimumHeight = Math.Min((int)(570 * scale), work.Height - 40);
         }
     }
 
