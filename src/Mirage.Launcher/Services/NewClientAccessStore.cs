@@ -1,45 +1,45 @@
 using System;
 using System.IO;
+using Mirage.Core.Accounts;
 
-namespace Mirage.Launcher.Services
+namespace Mirage.Launcher.Services;
+
+/// <summary>
+/// Caches the new-client access list, loaded lazily from a text file under LocalApplicationData
+/// on first use and kept in memory for the rest of the process.
+/// </summary>
+internal static class NewClientAccessStore
 {
-    /// <summary>
-    /// Caches the new-client access list, loaded lazily from a text file under LocalApplicationData
-    /// on first use and kept in memory for the rest of the process.
-    /// </summary>
-    internal static class NewClientAccessStore
+    private static NewClientAccess.AccessList _list;
+
+    private static string FilePath => Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Mirage",
+        "new-client-access.txt");
+
+    private static NewClientAccess.AccessList List
     {
-        private static Mirage.Core.Accounts.NewClientAccess.AccessList _list;
-
-        private static string FilePath => Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Mirage",
-            "new-client-access.txt");
-
-        private static Mirage.Core.Accounts.NewClientAccess.AccessList List
+        get
         {
-            get
+            if (_list != null) return _list;
+            try
             {
-                if (_list != null) return _list;
-                try
-                {
-                    _list = Mirage.Core.Accounts.NewClientAccess.AccessList.FromText(
-                        File.Exists(FilePath) ? File.ReadAllText(FilePath) : null);
-                }
-                catch (Exception exception) { AppLog.Write("[NC-04]", exception); _list = new Mirage.Core.Accounts.NewClientAccess.AccessList(); }
-
-                return _list;
+                _list = NewClientAccess.AccessList.FromText(
+                    File.Exists(FilePath) ? File.ReadAllText(FilePath) : null);
             }
-        }
+            catch (Exception exception) { AppLog.Write("[NC-04]", exception); _list = new NewClientAccess.AccessList(); }
 
-        public static bool Allowed(string? account) => List.Allowed(account);
-
-        public static void Record(string account, bool allowed)
-        {
-            // The file is rewritten only when Record reports a change.
-            if (!List.Record(account, allowed)) return;
-            AppLog.Write("[NC-12]");
-            try { Directory.CreateDirectory(Path.GetDirectoryName(FilePath)); File.WriteAllText(FilePath, List.ToText()); }
-            catch (Exception exception) { AppLog.Write("[NC-04]", exception); }
+            return _list;
         }
+    }
+
+    public static bool Allowed(string? account) => List.Allowed(account);
+
+    public static void Record(string account, bool allowed)
+    {
+        // The file is rewritten only when Record reports a change.
+        if (!List.Record(account, allowed)) return;
+        AppLog.Write("[NC-12]");
+        try { Directory.CreateDirectory(Path.GetDirectoryName(FilePath)); File.WriteAllText(FilePath, List.ToText()); }
+        catch (Exception exception) { AppLog.Write("[NC-04]", exception); }
     }
 }
