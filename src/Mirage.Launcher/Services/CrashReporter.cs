@@ -42,7 +42,7 @@ public static class CrashReporter
     /// </summary>
     private static string? _launcherBuild;
 
-    private static string PendingDir => System.IO.Path.Combine(
+    private static string PendingDir => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Mirage", "crash-pending");
 
     /// <summary>حجم سجل الخطّاف الآن.</summary>
@@ -52,7 +52,7 @@ public static class CrashReporter
         // it makes ReadHookLines skip every byte before it.
         try
         {
-            var p = System.IO.Path.Combine(clientDirectory, HookCrashLog);
+            var p = Path.Combine(clientDirectory, HookCrashLog);
             return File.Exists(p) ? new FileInfo(p).Length : 0;
         }
         catch { return 0; }
@@ -65,7 +65,7 @@ public static class CrashReporter
     {
         try
         {
-            var path = System.IO.Path.Combine(clientDirectory, HookCrashLog);
+            var path = Path.Combine(clientDirectory, HookCrashLog);
             if (File.Exists(path))
                 File.Delete(path);
             // Returns true also when the file never existed. Returns false when deletion threw or
@@ -79,7 +79,7 @@ public static class CrashReporter
     {
         try
         {
-            var path = System.IO.Path.Combine(clientDirectory, HookCrashLog);
+            var path = Path.Combine(clientDirectory, HookCrashLog);
             if (!File.Exists(path))
                 return [];
             using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
@@ -157,7 +157,7 @@ public static class CrashReporter
         try
         {
             var programData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-            var path = System.IO.Path.Combine(programData, "EasyAntiCheat", "anticheatlauncher.log");
+            var path = Path.Combine(programData, "EasyAntiCheat", "anticheatlauncher.log");
             return File.Exists(path) ? path : "";
         }
         catch { return ""; }
@@ -296,7 +296,7 @@ public static class CrashReporter
         var hit = new List<string>();
         try
         {
-            var exe = System.IO.Path.GetFileName(gameExe);
+            var exe = Path.GetFileName(gameExe);
             // The look-back window is run time plus two minutes, so a 10-minute run queries the
             // last 720,000 ms. It is capped at int.MaxValue.
             var ms = (long)Math.Min(int.MaxValue, ran.TotalMilliseconds + 120_000);
@@ -400,7 +400,7 @@ public static class CrashReporter
             }
             // The random six hex characters keep two reports saved in the same second apart.
             var name = DateTime.UtcNow.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N")[..6] + ".json";
-            File.WriteAllText(System.IO.Path.Combine(PendingDir, name), report.ToJson());
+            File.WriteAllText(Path.Combine(PendingDir, name), report.ToJson());
         }
         catch { }
     }
@@ -466,7 +466,7 @@ public static class CrashReporter
             Directory.CreateDirectory(outDir);
             var cfg = LauncherConfig.Load();
             var report = Build(cfg, 0xC0000005, TimeSpan.FromSeconds(5), 0, 0, true);
-            File.WriteAllText(System.IO.Path.Combine(outDir, "crash_report.json"), report.ToJson(pretty: true));
+            File.WriteAllText(Path.Combine(outDir, "crash_report.json"), report.ToJson(pretty: true));
             lines.Add("built: ok");
             lines.Add("signature: " + report.Signature());
 
@@ -481,7 +481,7 @@ public static class CrashReporter
             lines.Add($"exit 0xC0000005: " + (id is null ? "send FAILED" : "reported"));
             if (id is not null) lines.Add("id: " + id);
 
-            var path = System.IO.Path.Combine(cfg.ClientDirectory, HookCrashLog);
+            var path = Path.Combine(cfg.ClientDirectory, HookCrashLog);
             // Writes a real hook log so RemoveHookLog is checked against an existing file. Any log
             // already there is overwritten.
             File.WriteAllText(path, "[BT-CRASH-CAUGHT] selftest line\r\n");
@@ -493,6 +493,6 @@ public static class CrashReporter
             lines.Add("error: " + ex.GetType().Name);
         }
         // The result file is written even after an error, with the lines gathered so far.
-        try { File.WriteAllLines(System.IO.Path.Combine(outDir, "selftest_crash.txt"), lines); } catch { }
+        try { File.WriteAllLines(Path.Combine(outDir, "selftest_crash.txt"), lines); } catch { }
     }
 }

@@ -12,7 +12,7 @@ public sealed class IntegrityGate(LauncherConfig cfg) : IDisposable
 {
     public sealed record Verdict(bool MayPlay, bool NeedsRepair);
 
-    private readonly SemaphoreSlim _one = new(1, 1);
+    private readonly SemaphoreSlim _oneAtATime = new(1, 1);
 
     /// <summary>An unreachable server refuses play too.</summary>
     public bool Blocking { get; init; }
@@ -26,7 +26,7 @@ public sealed class IntegrityGate(LauncherConfig cfg) : IDisposable
 
     public async Task<Verdict> CheckAsync(string clientDirectory, PatchManifest manifest, CancellationToken ct)
     {
-        await _one.WaitAsync(ct).ConfigureAwait(false);
+        await _oneAtATime.WaitAsync(ct).ConfigureAwait(false);
         try
         {
             LastUnreachable = LastDamaged = false;
@@ -56,14 +56,14 @@ public sealed class IntegrityGate(LauncherConfig cfg) : IDisposable
                     return new Verdict(false, false);
             }
         }
-        finally { _one.Release(); }
+        finally { _oneAtATime.Release(); }
     }
 
     /// <summary>A fresh session token for the running game; null when none could be had.</summary>
     public async Task<string?> RefreshTokenAsync(string clientDirectory, PatchManifest? manifest, CancellationToken ct)
     {
         if (manifest is null) return null;
-        await _one.WaitAsync(ct).ConfigureAwait(false);
+        await _oneAtATime.WaitAsync(ct).ConfigureAwait(false);
         try
         {
             var (code, _, token) = await AttestAsync(clientDirectory, manifest, refresh: true, ct).ConfigureAwait(false);
@@ -71,7 +71,7 @@ public sealed class IntegrityGate(LauncherConfig cfg) : IDisposable
             Token = token;
             return token;
         }
-        finally { _one.Release(); }
+        finally { _oneAtATime.Release(); }
     }
 
     private async Task<(int Code, string Reason, string? Token)> AttestAsync(string clientDirectory, PatchManifest manifest,
@@ -102,6 +102,6 @@ public sealed class IntegrityGate(LauncherConfig cfg) : IDisposable
 
     public void Dispose()
     {
-        _one.Dispose();
+        _oneAtATime.Dispose();
     }
 }
