@@ -143,7 +143,7 @@ internal sealed class LoginFeed : IDisposable
             _serial++;
             // A negative TTL is clamped to 0; 30 s becomes 30000 ms.
             byte[] block = LoginBlock.Build(_seq + 2, _serial, _world,
-                (byte)1, _account, ticket, _eventName,
+                1, _account, ticket, _eventName,
                 (uint)Environment.TickCount, (uint)Math.Max(0, ttlSeconds) * 1000);
 
             // Odd generation -> data -> even generation, fenced so a reader never takes a

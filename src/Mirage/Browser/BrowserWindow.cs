@@ -275,7 +275,7 @@ internal readonly record struct BrowserWindow(
         nint position = (nint)(uint)((ushort)cursor.X | (ushort)cursor.Y << 16);
         // Timeout of 25 ms with abort-if-hung stops a frozen browser from blocking the probe; a
         // failed or timed-out send counts as not moving.
-        return SendMessageTimeout(window, WmNcHitTest, (nuint)0, position,
+        return SendMessageTimeout(window, WmNcHitTest, 0, position,
             SmtoAbortIfHung, HitTestTimeout, out nint hit) != 0 && hit == HtCaption;
     }
 
