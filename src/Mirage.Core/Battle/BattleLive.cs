@@ -473,9 +473,9 @@ public sealed class BattleLive
 
         // A mob of 0 is rejected, while a MobId of 0 is allowed.
         if (!haveFight || me is null || mob == 0) return null;
-        // This bound equals uint.MaxValue.
-        const ulong maxSpend = 4294967295UL;
-        if (maxHp > maxSpend || hp > maxSpend || observed > MaxNumber) return null;
+        // HP values travel as 32-bit numbers on the wire.
+        const ulong maxHpValue = uint.MaxValue;
+        if (maxHp > maxHpValue || hp > maxHpValue || observed > MaxNumber) return null;
         // An observed total past three times the mob's maximum HP is forged;
         // drop the whole report rather than merge it.
         if (maxHp > 0 && observed > maxHp * 3) return null;

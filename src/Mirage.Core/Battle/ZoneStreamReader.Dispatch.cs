@@ -12,17 +12,17 @@ public sealed partial class ZoneStreamReader
     {
         switch (op)
         {
-            case 0x1038 when b.Length >= 2 + 20 + 2:
+            case ZoneOpcodes.CharBase when b.Length >= 2 + 20 + 2:
                 _sink.OwnName(b.Slice(4, 20));
                 break;
-            case 0x1802 when b.Length >= 2:
+            case ZoneOpcodes.MapLoginAck when b.Length >= 2:
                 _sink.OwnHandle(U16(b, 0));
                 break;
-            case 0x1C06 when b.Length >= 194:
+            case ZoneOpcodes.LoginCharacter when b.Length >= 194:
                 // The length check covers the 4-byte read at offset 190.
                 _sink.Player(U16(b, 0), b.Slice(2, 20), b[32], U32(b, 190));
                 break;
-            case 0x1C07 when b.Length >= 1:
+            case ZoneOpcodes.Characters when b.Length >= 1:
             {
                 int n = b[0];
                 // Stops at the declared count or at the first item that does not fit whole. A
@@ -34,10 +34,10 @@ public sealed partial class ZoneStreamReader
                 }
                 break;
             }
-            case 0x1C08 when b.Length >= 5:
+            case ZoneOpcodes.RegenMob when b.Length >= 5:
                 _sink.Mob(U16(b, 0), U16(b, 3));
                 break;
-            case 0x1C09 when b.Length >= 1:
+            case ZoneOpcodes.Mobs when b.Length >= 1:
             {
                 int n = b[0];
                 for (int i = 0; i < n && 1 + 149 * (i + 1) <= b.Length; i++)
@@ -47,29 +47,29 @@ public sealed partial class ZoneStreamReader
                 }
                 break;
             }
-            case 0x2402 when b.Length >= 30:
+            case ZoneOpcodes.TargetInfo when b.Length >= 30:
                 _sink.TargetInfo(U16(b, 1), U32(b, 3), U32(b, 7), U16(b, 28));
                 break;
-            case 0x2448 when b.Length >= 14:
+            case ZoneOpcodes.Swing when b.Length >= 14:
             {
                 ushort f = U16(b, 4);
                 // Wire bits 0x2 and 0x4 swap places in Flags, while 0x1 and 0x8 keep theirs. For
                 // example, f = 0x3 gives 0x5.
-                ushort fl = (ushort)(((f & 0x1) != 0 ? 0x1 : 0)
-                    | ((f & 0x2) != 0 ? 0x4 : 0)
-                    | ((f & 0x4) != 0 ? 0x2 : 0)
-                    | ((f & 0x8) != 0 ? 0x8 : 0));
+                ushort fl = (ushort)(((f & 0x1) != 0 ? HitFlags.Crit : 0)
+                    | ((f & 0x2) != 0 ? HitFlags.Resist : 0)
+                    | ((f & 0x4) != 0 ? HitFlags.Miss : 0)
+                    | ((f & 0x8) != 0 ? HitFlags.Block : 0));
                 bool heal = (f & 0x40) != 0;
                 // A heal carries Wire -1 instead of an amount.
                 _sink.Hit(new HitEvent(U16(b, 0), U16(b, 2), heal ? -1 : U16(b, 6), false, U32(b, 8), U16(b, 12),
-                    Flags: fl, Src: 0, Skill: 0, Heal: heal));
+                    Flags: fl, Src: HitFlags.SrcSwing, Skill: 0, Heal: heal));
                 break;
             }
-            case 0x2449 when b.Length >= 2 + 2 + 1 + 4 + 2:
+            case ZoneOpcodes.SomeoneSwing when b.Length >= 2 + 2 + 1 + 4 + 2:
                 _sink.Hit(new HitEvent(U16(b, 0), U16(b, 2), -1, false, U32(b, 5), U16(b, 9),
-                    Flags: (b[4] & 0x1) != 0 ? (ushort)0x2 : (ushort)0, Src: 1, Skill: 0, Heal: false));
+                    Flags: (b[4] & 0x1) != 0 ? HitFlags.Miss : (ushort)0, Src: HitFlags.SrcSomeone, Skill: 0, Heal: false));
                 break;
-            case 0x2452 when b.Length >= 2 + 2 + 1:
+            case ZoneOpcodes.Skill when b.Length >= 2 + 2 + 1:
             {
                 ushort agg = U16(b, 0), port = U16(b, 2);
                 int n = b[4];
@@ -77,25 +77,25 @@ public sealed partial class ZoneStreamReader
                 {
                     var it = b.Slice(5 + 14 * i, 14);
                     ushort f = U16(it, 2);
-                    // Item bits map differently from 0x2448: 0x2 becomes 0x1, 0x40 becomes 0x4,
+                    // Item bits map differently from Swing: 0x2 becomes 0x1, 0x40 becomes 0x4,
                     // and 0x10 marks a heal.
-                    ushort fl = (ushort)(((f & 0x2) != 0 ? 0x1 : 0)
-                        | ((f & 0x4) != 0 ? 0x2 : 0)
-                        | ((f & 0x8) != 0 ? 0x8 : 0)
-                        | ((f & 0x40) != 0 ? 0x4 : 0));
+                    ushort fl = (ushort)(((f & 0x2) != 0 ? HitFlags.Crit : 0)
+                        | ((f & 0x4) != 0 ? HitFlags.Miss : 0)
+                        | ((f & 0x8) != 0 ? HitFlags.Block : 0)
+                        | ((f & 0x40) != 0 ? HitFlags.Resist : 0));
                     // Attacker comes from the header and the defender from each 14-byte item.
                     // Skill holds the header's first field.
                     _sink.Hit(new HitEvent(port, U16(it, 0), U32(it, 4), true, U32(it, 8), U16(it, 12),
-                        Flags: fl, Src: 2, Skill: agg, Heal: (f & 0x10) != 0));
+                        Flags: fl, Src: HitFlags.SrcSkill, Skill: agg, Heal: (f & 0x10) != 0));
                 }
                 break;
             }
-            case 0x243C when b.Length >= 13:
+            case ZoneOpcodes.Dot when b.Length >= 13:
                 // No attacker in this message; Attacker=0.
                 _sink.Hit(new HitEvent(0, U16(b, 0), b[12] == 0 ? U16(b, 6) : 0, false, U32(b, 2), U16(b, 10),
-                    Flags: 0x40, Src: 3, Skill: U16(b, 8), Heal: false));
+                    Flags: HitFlags.Dot, Src: HitFlags.SrcDot, Skill: U16(b, 8), Heal: false));
                 break;
-            case 0x245A when b.Length >= 2 + 2 + 1:
+            case ZoneOpcodes.AreaDot when b.Length >= 2 + 2 + 1:
             {
                 ushort v = U16(b, 0);
                 int n = b[4];
@@ -103,15 +103,15 @@ public sealed partial class ZoneStreamReader
                 {
                     var it = b.Slice(5 + 12 * i, 12);
                     _sink.Hit(new HitEvent(0, U16(it, 0), U32(it, 6), true, U32(it, 2), U16(it, 10),
-                        Flags: 0x40, Src: 4, Skill: v, Heal: false));
+                        Flags: HitFlags.Dot, Src: HitFlags.SrcAreaDot, Skill: v, Heal: false));
                 }
                 break;
             }
-            case 0x245B when b.Length >= 2 + 2 + 4 + 2 + 2 + 2:
+            case ZoneOpcodes.Reflect when b.Length >= 2 + 2 + 4 + 2 + 2 + 2:
                 _sink.Hit(new HitEvent(U16(b, 2), U16(b, 4), U16(b, 10), false, U32(b, 6), U16(b, 12),
-                    Flags: 0x80, Src: 5, Skill: U16(b, 0), Heal: false));
+                    Flags: HitFlags.Reflect, Src: HitFlags.SrcReflect, Skill: U16(b, 0), Heal: false));
                 break;
-            case 0x244A when b.Length >= 4:
+            case ZoneOpcodes.ReallyKill when b.Length >= 4:
                 _sink.Killed(U16(b, 0), U16(b, 2));
                 break;
         }
