@@ -166,7 +166,7 @@ internal sealed class BrowserProtectionService : IDisposable
         var window = BrowserWindow.Foreground();
         // A frame counts only if it was captured in the last 750 ms and not in the future, so a
         // stalled or clock-skewed helper cannot keep stale rectangles on screen.
-        var current = frame.CapturedAt <= now && now - frame.CapturedAt <= 750;
+        var current = frame.CapturedAt <= now && now - frame.CapturedAt <= BrowserProtocol.MaximumAgeMs;
         // The helper may report fewer rectangles than selected elements, never more, and at most
         // 16 selections are accepted.
         var selectedRectsFit = frame.SelectedCount is >= 0 and <= 16 &&
@@ -188,7 +188,7 @@ internal sealed class BrowserProtectionService : IDisposable
         {
             _owner = connection;
             _frame = frame;
-            _freshUntil = frame.CapturedAt + 750;
+            _freshUntil = frame.CapturedAt + BrowserProtocol.MaximumAgeMs;
         }
         else if (_owner == connection && frame.State != "moving")
             _frame = null;
@@ -217,7 +217,7 @@ internal sealed class BrowserProtectionService : IDisposable
             // When a move ends with the same layout, freshness is extended by 750 ms so overlays
             // stay up until the helper sends new positions.
             if (_previousWindow is { } old && old.Moving && window is { } current && !current.Moving && old.SameLayout(current))
-                _freshUntil = now + 750;
+                _freshUntil = now + BrowserProtocol.MaximumAgeMs;
             _previousWindow = window;
 
             // Overlays are drawn only while the frame's window is in the foreground and either
