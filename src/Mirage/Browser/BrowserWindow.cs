@@ -202,7 +202,7 @@ internal readonly record struct BrowserWindow(
             GetWindow(window, GetWindowOwnerCommand) != 0)
             return null;
 
-        // Clocked/cloaked Chrome shells can be topmost while not interactive.
+        // Cloaked Chrome shells can be topmost while not interactive.
         if (DwmGetWindowAttribute(window, DwmCloakedAttribute, out int cloaked,
             sizeof(int)) == 0 && cloaked != 0)
             return null;
